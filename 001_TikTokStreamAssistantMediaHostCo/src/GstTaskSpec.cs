@@ -87,6 +87,28 @@ public sealed class GstTaskSpec
     public Dictionary<string, string> Tags { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
+public sealed class GstAiSpec
+{
+    public bool Enabled { get; set; }
+    public bool EnableReplyVoice { get; set; }
+    public bool UseProductContext { get; set; }
+    public int SampleRate { get; set; } = 44100;
+    public int Channels { get; set; } = 2;
+    public int BitsPerSample { get; set; } = 16;
+    public string LlmModel { get; set; } = "";
+    public string TtsModel { get; set; } = "";
+    public string VoiceId { get; set; } = "";
+    public string ReplyLanguage { get; set; } = "";
+    public string VoiceLanguage { get; set; } = "";
+    public string KnowledgeFile { get; set; } = "";
+    public int KnowledgeBaseMaxChars { get; set; } = 6000;
+    public string SystemPrompt { get; set; } = "";
+    public double Temperature { get; set; } = 0.7;
+    public int MaxTokens { get; set; } = 1024;
+    public int TtsTimeoutMs { get; set; } = 10000;
+    public int LlmTimeoutMs { get; set; } = 15000;
+}
+
 public static class GstTaskSpecAudioRouting
 {
     /// <summary>

@@ -35,7 +35,12 @@ public enum LegacyAudioTranslateStage
     WritingOutput = 15,
     Completed = 16,
     Failed = 17,
-    Cancelled = 18
+    Cancelled = 18,
+    OutputReady = 19,
+    GstPushReady = 20,
+    Transcribed = AsrCompleted,
+    SynthesizingAudio = TtsRunning,
+    Complete = Completed
 }
 
 public static class LegacyCachedProductsUpdateSources
@@ -215,5 +220,6 @@ public enum LegacyTaskStartRiskLevel
 public enum LegacyVideoRouteMode
 {
     Copy = 0,
-    Transcode = 1
+    Transcode = 1,
+    Passthrough = Copy
 }

@@ -402,6 +402,48 @@ public sealed class LegacyMonitorRequestContext
     public Dictionary<string, string> CapturedPinGetHeaders { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public string AccountId { get; set; } = string.Empty;
     public string MissingLegacyDetail { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The captured product-list query, decoded, with room_id set from RoomId when known.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyDictionary<string, string> QueryValues
+    {
+        get
+        {
+            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var queryStart = CapturedProductListUrl.IndexOf('?');
+            var query = queryStart < 0 ? string.Empty : CapturedProductListUrl[(queryStart + 1)..].Split('#')[0];
+            foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = pair.Split('=', 2);
+                values[Uri.UnescapeDataString(parts[0].Replace('+', ' '))] = parts.Length > 1 ? Uri.UnescapeDataString(parts[1].Replace('+', ' ')) : string.Empty;
+            }
+
+            if (!string.IsNullOrWhiteSpace(RoomId))
+            {
+                values["room_id"] = RoomId;
+            }
+
+            return values;
+        }
+    }
+
+    /// <summary>
+    /// The captured product-list headers with the session's cookie, user agent and csrf token.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyDictionary<string, string> HeaderValues
+    {
+        get
+        {
+            var values = new Dictionary<string, string>(CapturedProductListHeaders, StringComparer.OrdinalIgnoreCase);
+            if (!string.IsNullOrWhiteSpace(Cookies)) values["Cookie"] = Cookies;
+            if (!string.IsNullOrWhiteSpace(UserAgent)) values["User-Agent"] = UserAgent;
+            if (!string.IsNullOrWhiteSpace(CsrfToken)) values["x-csrftoken"] = CsrfToken;
+            return values;
+        }
+    }
 }
 
 /// <summary>

@@ -322,6 +322,20 @@ public sealed class LegacyStreamInfo
     public bool IsValid => !string.IsNullOrEmpty(RtmpUrl) && !string.IsNullOrEmpty(StreamKey);
 
     /// <summary>
+    /// Builds the older stream info shape from the saved RTMP info.
+    /// </summary>
+    public static LegacyStreamInfo FromModel(RtmpInfoModel model) => new()
+    {
+        RtmpUrl = model.RtmpUrl ?? string.Empty,
+        StreamKey = model.StreamKey ?? string.Empty,
+        FullUrl = model.FullPushUrl ?? string.Empty,
+        RoomId = model.RoomId ?? string.Empty,
+        SourceUri = model.SourceDetail ?? string.Empty,
+        RawJsonSummary = model.RawJsonSummary ?? string.Empty,
+        CaptureTime = model.UpdatedAt.LocalDateTime
+    };
+
+    /// <summary>
     /// Returns the server part only, without the stream key.
     /// </summary>
     public string GetObsServerUrl()

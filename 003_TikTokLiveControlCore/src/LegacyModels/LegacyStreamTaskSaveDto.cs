@@ -339,7 +339,7 @@ public sealed class LegacyStreamTaskSaveDto
         }
 
         var evidence = $"{StatusMessage} {LastLogLine} {LastError} {LastEngineEvent}";
-        var corrected = PushFailureClassifier.Classify(evidence, processRunning: false);
+        var corrected = PushFailureClassifier.Classify(evidence);
         // Only these two network outcomes replace the stored category. Any other result, including
         // a different media error, keeps the original text intact.
         if (corrected is not "RtmpNetworkTimeout" and not "RtmpRemoteClosed")
@@ -347,7 +347,7 @@ public sealed class LegacyStreamTaskSaveDto
             return;
         }
 
-        var message = PushFailureClassifier.BuildUserMessage(corrected, evidence, processRunning: false);
+        var message = PushFailureClassifier.BuildUserMessage(corrected, evidence);
         FailureCategory = corrected;
         StatusMessage = message;
         LastLogLine = message;

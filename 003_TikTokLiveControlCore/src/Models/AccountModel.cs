@@ -141,6 +141,12 @@ public sealed class AccountModel
     /// using the raw Username, whose leading "@" NormalizeUsername drops anyway. Id must be set
     /// first because the profile path, RTMP defaults and proxy AccountId all use it.
     /// </summary>
+    public static AccountModel FromModel(AccountModel model, string webViewRootPath, string defaultShopUrl)
+    {
+        model.EnsureDefaults(webViewRootPath, defaultShopUrl);
+        return model;
+    }
+
     public void EnsureDefaults(string webViewRootPath, string defaultShopUrl)
     {
         if (string.IsNullOrWhiteSpace(Id))

@@ -16,7 +16,13 @@ public enum LiveTaskStatus
     Failed = 7,
     MissingEngine = 8,
     MissingConfig = 9,
-    Error = 10
+    Error = 10,
+    AuthRevoked = 11,
+    Idle = Draft,
+    Configured = Ready,
+    Pushing = Running,
+    Reconnecting = Starting,
+    Crashed = Failed
 }
 
 public enum StreamEngineState
@@ -36,7 +42,8 @@ public enum StreamKeyMethod
     WebViewCapture = 0,
     ApiProxy = 1,
     DidProvider = 2,
-    ManualFallback = 3
+    ManualFallback = 3,
+    ManualInput = ManualFallback
 }
 
 public enum StreamKeyRefreshStage
@@ -54,5 +61,7 @@ public enum StreamKeyRefreshStage
     /// <summary>解析成功</summary>
     Success = 8,
     /// <summary>解析失败</summary>
-    Failed = 9
+    Failed = 9,
+    StreamInfoSaved = 10,
+    Unavailable = 11
 }

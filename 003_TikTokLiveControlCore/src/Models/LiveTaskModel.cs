@@ -97,7 +97,7 @@ public sealed class LiveTaskModel
     [JsonIgnore]
     public bool CanStart => Status is LiveTaskStatus.Draft or LiveTaskStatus.Ready or LiveTaskStatus.Stopped
         or LiveTaskStatus.Failed or LiveTaskStatus.Error or LiveTaskStatus.MissingConfig
-        or LiveTaskStatus.MissingEngine;
+        or LiveTaskStatus.MissingEngine or LiveTaskStatus.AuthRevoked;
 
     [JsonIgnore]
     public bool CanStop => Status is LiveTaskStatus.Starting or LiveTaskStatus.Running
@@ -188,6 +188,7 @@ public sealed class LiveTaskModel
                 LiveTaskStatus.MissingEngine => "推流引擎待接入",
                 LiveTaskStatus.MissingConfig => "配置不完整",
                 LiveTaskStatus.Failed or LiveTaskStatus.Error => "异常",
+                LiveTaskStatus.AuthRevoked => "授权已失效",
                 _ => "未知",
             };
         }

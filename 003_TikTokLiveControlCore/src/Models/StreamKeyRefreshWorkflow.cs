@@ -80,6 +80,16 @@ public sealed class StreamKeyRefreshWorkflow
         AddStage(StreamKeyRefreshStage.Success, message ?? string.Empty);
     }
 
+    public void MarkStreamInfoSaved()
+    {
+        AddStage(StreamKeyRefreshStage.StreamInfoSaved, "推流参数已保存到账号。");
+    }
+
+    public void MarkUnavailable(string reason)
+    {
+        AddStage(StreamKeyRefreshStage.Unavailable, reason ?? string.Empty);
+    }
+
     public void MarkFailure(string reason)
     {
         FailureReason = reason ?? string.Empty;

@@ -8,5 +8,6 @@ public enum ClientUpdateKind
     None = 0,
     Optional = 1,
     Required = 2,
+    ForceUpdate = Required,
     Unavailable = 3
 }

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using TikTokLiveControl.Core.Models;
-using TikTokLiveControl.Core.Services.Repositories;
 
 namespace TikTokLiveControl.Core.Services
 {

@@ -1,6 +1,5 @@
 using System.Net;
 using TikTokLiveControl.Core.Models;
-using TikTokLiveControl.Core.Services.Device;
 
 namespace TikTokLiveControl.Core.Services.Auth;
 
@@ -179,6 +178,40 @@ public sealed class AuthSessionManager
             ? AuthLocalCleanupKind.RefreshTokenOnly
             : GetCleanupKind(ex.Code);
         await ClearLocalSessionAsync(GetLoggedOutMessage(ex.Code, ex.Message), cleanupKind, ex.Code, ex.RequestId, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Signs in with email and password. True only when the server reports the account both
+    /// authenticated and authorized. An API error clears the local session and is rethrown, so the
+    /// caller sees its code (for example EMAIL_NOT_VERIFIED).
+    /// </summary>
+    public async Task<bool> LoginAsync(string email, string password, bool rememberLogin, CancellationToken cancellationToken = default)
+    {
+        var preparation = await PreparePasswordLoginAsync(CurrentState.ErrorCode, CurrentState.RequestId, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var response = await _api.LoginAsync(email.Trim(), password, preparation.Identity, cancellationToken).ConfigureAwait(false);
+            ApplyTokenPair(response, rememberLogin);
+            if (rememberLogin)
+            {
+                await _tokenStore.SaveRefreshTokenAsync(response.RefreshToken, cancellationToken).ConfigureAwait(false);
+            }
+            else
+            {
+                await _tokenStore.ClearAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            await LogAuthDiagnosticAsync("PasswordLogin", installationRegenerated: preparation.InstallationRegenerated, requestIdentity: preparation.Identity, installationBeforeSuffix: preparation.InstallationBeforeSuffix, installationAfterSuffix: preparation.InstallationAfterSuffix, cancellationToken: cancellationToken).ConfigureAwait(false);
+            await RefreshAccountStateAsync("PasswordLogin", cancellationToken).ConfigureAwait(false);
+            StartHeartbeat();
+            return CurrentState.IsAuthenticated && CurrentState.IsAuthorized;
+        }
+        catch (AuthApiException ex)
+        {
+            _logger.License($"password login failed: code={ex.Code}, request_id={ex.RequestId}");
+            await CleanupAfterPasswordLoginFailureAsync(ex, cancellationToken).ConfigureAwait(false);
+            throw;
+        }
     }
 
     public Task<AuthMessageResponse> RegisterAsync(string email, string password, bool acceptTerms, CancellationToken cancellationToken = default)

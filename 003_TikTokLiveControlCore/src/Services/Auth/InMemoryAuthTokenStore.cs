@@ -1,5 +1,3 @@
-using TikTokLiveControl.Core.Interfaces;
-
 namespace TikTokLiveControl.Core.Services.Auth;
 
 /// <summary>

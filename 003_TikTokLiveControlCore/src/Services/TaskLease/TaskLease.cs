@@ -19,7 +19,14 @@ public enum TaskLeaseStatus
     Revoked = 11,
     NotFound = 12,
     OwnershipMismatch = 13,
-    Error = 14
+    Error = 14,
+    TaskLimitExceeded = TaskLimitReached,
+    LeaseExpired = Expired,
+    LeaseInvalid = NotFound,
+    Unauthorized = AuthRequired,
+    LicenseExpired = SubscriptionInactive,
+    DeviceBlocked = DeviceUnavailable,
+    DeviceNotBound = 15
 }
 
 public static class TaskLeaseReleaseReasons
