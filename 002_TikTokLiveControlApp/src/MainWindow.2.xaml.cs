@@ -16,8 +16,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using CoreInfrastructureSettings = TikTokLiveControl.Infrastructure.Models.AppSettings;
-using CoreSettingsStore = TikTokLiveControl.Infrastructure.Storage.SettingsStore;
 using TikTokLiveControl.Infrastructure.Services;
 
 namespace TikTokLiveControl.App

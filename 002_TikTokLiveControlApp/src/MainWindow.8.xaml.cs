@@ -10,7 +10,6 @@ using Microsoft.Web.WebView2.Wpf;
 using TikTokLiveControl.Core.LegacyModels;
 using TikTokLiveControl.Core.Models;
 using TikTokLiveControl.Infrastructure.Analysis;
-using TikTokLiveControl.Infrastructure.Config;
 using TikTokLiveControl.Infrastructure.LegacyCompat;
 using TikTokLiveControl.Infrastructure.Signing;
 using TikTokLiveControl.Infrastructure.WebView;

@@ -81,13 +81,27 @@ public sealed class TestLogger : IAppLogger
     public void License(string message) => Lines.Enqueue("LICENSE " + message);
 }
 
-public sealed class MemorySettingsService : IAppSettingsService
+/// <summary>
+/// Tests that read or write the program's files run one at a time, each with AppPaths.Root set to
+/// a fresh temporary folder.
+/// </summary>
+[CollectionDefinition("AppFiles", DisableParallelization = true)]
+public sealed class AppFilesCollection
 {
-    public AppSettings Settings { get; private set; } = new();
-    public Task<AppSettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Settings);
-    public Task SaveAsync(AppSettings settings, CancellationToken cancellationToken = default)
+}
+
+public abstract class AppFilesTest : IDisposable
+{
+    protected AppFilesTest()
     {
-        Settings = settings;
-        return Task.CompletedTask;
+        Root = Directory.CreateTempSubdirectory("tklc-").FullName;
+        TikTokLiveControl.Infrastructure.AppPaths.Root = Root;
+    }
+
+    protected string Root { get; }
+
+    public void Dispose()
+    {
+        Directory.Delete(Root, recursive: true);
     }
 }

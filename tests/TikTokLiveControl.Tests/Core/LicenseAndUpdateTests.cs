@@ -1,16 +1,22 @@
 using TikTokLiveControl.Core.Models;
 using TikTokLiveControl.Core.Services;
+using TikTokLiveControl.Infrastructure;
 
 namespace TikTokLiveControl.Tests.Core;
 
-public class LicenseAndUpdateTests
+[Collection("AppFiles")]
+public class LicenseAndUpdateTests : AppFilesTest
 {
-    private static LicenseService CreateLicense(string serverBaseUrl)
+    private AppDataRepository? _repository;
+
+    private LicenseService CreateLicense(string serverBaseUrl)
     {
-        var settings = new MemorySettingsService();
+        var logger = new TestLogger();
+        var settings = new AppSettingsService(logger);
         settings.Settings.ServerBaseUrl = serverBaseUrl;
         settings.Settings.LicenseKey = "ABCD-1234-EFGH-5678";
-        return new LicenseService(settings, new DeviceFingerprintService(), new TestLogger());
+        _repository = new AppDataRepository(settings, logger);
+        return new LicenseService(settings, new DeviceFingerprintService(), logger, _repository);
     }
 
     [Fact]
@@ -29,6 +35,10 @@ public class LicenseAndUpdateTests
         var verify = server.Requests.Single(r => r.Path == "/api/license/verify");
         Assert.Contains("\"license_key\":\"ABCD-1234-EFGH-5678\"", verify.Body);
         Assert.Contains("\"device_id\":\"" + new DeviceFingerprintService().GetDeviceIdentity().DeviceId + "\"", verify.Body);
+        var saved = (await _repository!.LoadAsync()).License;
+        Assert.False(saved.IsValid);
+        Assert.Equal("LicenseInvalid", saved.Status);
+        Assert.False((await license.LoadPersistedStateAsync()).IsValid);
     }
 
     [Fact]
