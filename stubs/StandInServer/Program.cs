@@ -1,10 +1,12 @@
-// Stand-in server: a plain local replacement for the outside sign-in, licence and update servers,
-// so the client can be run and tried without them. It listens on 127.0.0.1 on the port given on
-// the command line. Accounts registered here can verify their email and sign in, but every
-// subscription, redeem, licence and task-lease answer refuses: the stand-in grants no software
-// access. Verification and reset codes are printed to the console in place of email.
+// Stand-in server: a plain local replacement for the outside sign-in, licence, update and DID
+// stream-key servers, so the client can be run and tried without them. It listens on 127.0.0.1 on
+// the port given on the command line. Accounts registered here can verify their email and sign
+// in, but every subscription, redeem, licence and task-lease answer refuses: the stand-in grants
+// no software access. Verification and reset codes are printed to the console in place of email.
+// The DID provider (POST /did/push-url) knows the DIDs given as did=...; for each it computes a
+// push URL on rtmp=host:port and a room id from the DID, and it refuses any other DID.
 //
-//   dotnet run --project stubs/StandInServer -- 5050 [latestVersion] [minimumVersion]
+//   dotnet run --project stubs/StandInServer -- 5050 [latest=1.1.142] [minimum=1.0.0] [rtmp=127.0.0.1:1935] [did=123456789012345 ...]
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -13,8 +15,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var port = args.Length > 0 ? int.Parse(args[0]) : 5050;
-var latestVersion = args.Length > 1 ? args[1] : "1.1.142";
-var minimumVersion = args.Length > 2 ? args[2] : "1.0.0";
+var options = args.Skip(1).Select(arg => arg.Split('=', 2)).Where(pair => pair.Length == 2).ToLookup(pair => pair[0], pair => pair[1]);
+var latestVersion = options["latest"].LastOrDefault() ?? "1.1.142";
+var minimumVersion = options["minimum"].LastOrDefault() ?? "1.0.0";
+var rtmpServer = options["rtmp"].LastOrDefault() ?? "127.0.0.1:1935";
+var knownDids = options["did"].ToHashSet();
 var users = new ConcurrentDictionary<string, User>(StringComparer.OrdinalIgnoreCase);
 var accessTokens = new ConcurrentDictionary<string, string>();
 var refreshTokens = new ConcurrentDictionary<string, string>();
@@ -57,6 +62,12 @@ while (true)
             return Ok(new { });
         case "/api/license/bootstrap" or "/api/license/verify" or "/api/license/bind-device" or "/api/license/heartbeat":
             return (403, new JsonObject { ["success"] = false, ["valid"] = false, ["status"] = "LicenseInvalid", ["message"] = "授权码无效" });
+        case "/did/push-url":
+            var did = Field("did");
+            if (!knownDids.Contains(did))
+                return Error(404, "UNKNOWN_DID", "unknown did");
+            var digest = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(did))).ToLowerInvariant();
+            return Ok(new { push_url = $"rtmp://{rtmpServer}/live/stream-{digest[..16]}", room_id = (ulong.Parse(digest[..12], System.Globalization.NumberStyles.HexNumber) % 9_000_000_000_000UL + 7_000_000_000_000UL).ToString() });
         case "/version.json":
             return Ok(new { latest_version = latestVersion, minimum_version = minimumVersion, download_url = $"http://127.0.0.1:{port}/download" });
         case "/api/v2/auth/register":
