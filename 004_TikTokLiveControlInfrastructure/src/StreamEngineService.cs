@@ -35,17 +35,7 @@ public sealed class StreamEngineService : IStreamEngineService
     /// <summary>
     /// The ffmpeg from the settings, else tools/ffmpeg, else the one on PATH; empty when none.
     /// </summary>
-    public string EnginePath
-    {
-        get
-        {
-            var name = OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg";
-            var configured = _settings.Settings.StreamEnginePath;
-            var candidates = new[] { string.IsNullOrWhiteSpace(configured) ? string.Empty : AppPaths.Resolve(configured), AppPaths.Resolve(Path.Combine("tools", name)) }
-                .Concat((Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries).Select(dir => Path.Combine(dir, name)));
-            return candidates.FirstOrDefault(File.Exists) ?? string.Empty;
-        }
-    }
+    public string EnginePath => FfmpegTools.Find("ffmpeg", _settings.Settings.StreamEnginePath);
 
     public string GetTaskLogPath(string taskId) => AppPaths.Resolve(Path.Combine("logs", "tasks", taskId + ".log"));
 
