@@ -17,7 +17,6 @@ using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using TikTokLiveControl.Core.LegacyModels;
-using TikTokLiveControl.Core.Logging;
 using TikTokLiveControl.Core.Models;
 using TikTokLiveControl.Core.Services;
 

@@ -4,10 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
-using TikTokLiveControl.Core.Enums;
 using TikTokLiveControl.Core.Models;
-using TikTokLiveControl.Infrastructure.Automation;
-using TikTokLiveControl.Infrastructure.Browser;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -16,7 +13,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using TikTokLiveControl.Infrastructure.Services;
 
 namespace TikTokLiveControl.App
 {

@@ -395,7 +395,7 @@ namespace TikTokLiveControl.App
             {
                 // NavigationCompleted and DOMContentLoaded both start a login sync, so a single
                 // navigation can run SyncLoginStateAsync twice.
-                _ = SyncLoginStateAsync(current, autoApplyDefaultTitle: true);
+                _ = SyncLoginStateAsync(current, browserOpened: true);
             }
         }
 
@@ -413,7 +413,7 @@ namespace TikTokLiveControl.App
             var current = GetCurrentWebViewAccount();
             if (current is not null)
             {
-                await SyncLoginStateAsync(current, autoApplyDefaultTitle: true);
+                await SyncLoginStateAsync(current, browserOpened: true);
             }
         }
 

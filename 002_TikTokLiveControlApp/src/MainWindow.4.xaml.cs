@@ -14,12 +14,10 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using TikTokLiveControl.App.ViewModels;
-using TikTokLiveControl.App.Views;
 using TikTokLiveControl.Core.LegacyModels;
 using TikTokLiveControl.Core.Models;
 using TikTokLiveControl.Infrastructure;
 using TikTokLiveControl.Infrastructure.LegacyApi;
-using TikTokLiveControl.Infrastructure.Proxy;
 
 namespace TikTokLiveControl.App;
 
@@ -274,7 +272,7 @@ public partial class MainWindow
             headers["x-csrftoken"] = csrf;
         }
 
-        var response = await browser.CoreWebView2.ExecuteScriptAsync(BuildBrowserXhrScript(url, "GET", null, headers)).ConfigureAwait(true);
+        var response = await ExecuteScriptAwaitingResultAsync(browser.CoreWebView2.ExecuteScriptAsync, BuildBrowserXhrScript(url, "GET", null, headers)).ConfigureAwait(true);
         var raw = ParseScriptJson<string>(response);
         // An empty script result ends the attempt here, before verification, with the
         // empty-response code.
@@ -324,7 +322,7 @@ public partial class MainWindow
             headers["x-csrftoken"] = csrf;
         }
 
-        var response = await browser.CoreWebView2.ExecuteScriptAsync(BuildBrowserXhrScript(url, "GET", null, headers)).ConfigureAwait(true);
+        var response = await ExecuteScriptAwaitingResultAsync(browser.CoreWebView2.ExecuteScriptAsync, BuildBrowserXhrScript(url, "GET", null, headers)).ConfigureAwait(true);
         var raw = ParseScriptJson<string>(response);
         // An empty verification response is a failure, so an unverified pin is never reported as
         // pinned.
@@ -367,7 +365,7 @@ public partial class MainWindow
             request.RequireExactProductMatch);
 
         var attempts = new List<BrowserDomPinResult>();
-        var response = await browser.CoreWebView2.ExecuteScriptAsync(script).ConfigureAwait(true);
+        var response = await ExecuteScriptAwaitingResultAsync(browser.CoreWebView2.ExecuteScriptAsync, script).ConfigureAwait(true);
         var result = ParseScriptJson<BrowserDomPinResult>(response);
         if (result != null)
         {
@@ -394,7 +392,7 @@ public partial class MainWindow
                         continue;
                     }
 
-                    var frameResponse = await frame.ExecuteScriptAsync(script).ConfigureAwait(true);
+                    var frameResponse = await ExecuteScriptAwaitingResultAsync(frame.ExecuteScriptAsync, script).ConfigureAwait(true);
                     var frameResult = ParseScriptJson<BrowserDomPinResult>(frameResponse);
                     if (frameResult == null)
                     {

@@ -6,12 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using TikTokLiveControl.Application;
-using TikTokLiveControl.Core.Errors;
-using TikTokLiveControl.Core.Events;
 using TikTokLiveControl.Core.Models;
-using TikTokLiveControl.Core.Protocol;
-using TikTokLiveControl.Core.Security;
 using TikTokLiveControl.Infrastructure;
 
 namespace TikTokLiveControl.App;

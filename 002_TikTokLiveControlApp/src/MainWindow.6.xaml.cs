@@ -4,14 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TikTokLiveControl.App.ViewModels;
-using TikTokLiveControl.Core.Errors;
 using TikTokLiveControl.Core.Models;
 using TikTokLiveControl.Core.LegacyModels;
 using TikTokLiveControl.Core.Services;
 using TikTokLiveControl.App.Converters;
 using TikTokLiveControl.Infrastructure;
 using TikTokLiveControl.Core.Services.Auth;
-using TikTokLiveControl.App.Outputs;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
@@ -19,32 +17,6 @@ namespace TikTokLiveControl.App;
 
 public partial class MainWindow : Window
 {
-    private const string ProxySettingsSavedReopenMessage = "网络配置已保存，重新打开账号后生效。";
-    private readonly MainViewModel _viewModel;
-    private readonly WebViewSessionExtractor _sessionExtractor = new();
-    private readonly LegacyWebViewStreamCaptureService _streamCaptureService = new(App.Services.Logger);
-    private readonly TikTokLiveUrlResolver _liveUrlResolver = new();
-    /// <summary>
-    /// Case-insensitive to match the account ID comparisons used elsewhere. Blank IDs are never
-    /// added.
-    /// </summary>
-    private readonly HashSet<string> _streamKeyWorkflowAccountIds = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>
-    /// Empty means no account currently owns the browser, and IsCurrentWebViewAccount is then false
-    /// for every account.
-    /// </summary>
-    private string _currentWebViewAccountId = string.Empty;
-    private string? _pendingNewAccountLoginId;
-    private bool _pageLoaded;
-    private bool _domReady;
-    private DateTimeOffset? _lastDomReadyAt;
-    /// <summary>
-    /// Compared with values captured before an await, so work that outlives a browser reset is
-    /// discarded.
-    /// </summary>
-    private int _browserGeneration;
-    private bool _handlingAuthRevocation;
-
     private async Task ApplyStreamKeyResultAsync(
         AccountModel account,
         StreamKeyResult result,
@@ -59,6 +31,7 @@ public partial class MainWindow : Window
         }
 
         _viewModel.ApplyStreamKeyResult(account, result.Info);
+        workflow.MarkStreamInfoSaved();
         RefreshAccountCards();
         var warningText = result.Warnings.Count == 0 ? string.Empty : Environment.NewLine + string.Join(Environment.NewLine, result.Warnings);
         // The auto-start runs before the summary is shown, so its outcome can be included in the
@@ -199,7 +172,7 @@ public partial class MainWindow : Window
               (sender as FrameworkElement)?.DataContext as AccountModel;
     }
 
-    private async Task SyncLoginStateAsync(AccountModel account, bool browserOpened, WebViewSessionInfo? extracted = null, string? usernameOverride = null)
+    private async Task SyncLoginStateAsync(AccountModel account, bool browserOpened = true, WebViewSessionInfo? extracted = null, string? usernameOverride = null)
     {
         try
         {
@@ -392,6 +365,7 @@ public partial class MainWindow : Window
             }
 
             workflow.Messages.Add("DID取码未命中，继续从开播页面获取：" + NormalizeDidFailureMessage(didResult.Message));
+            workflow.MarkUnavailable(didResult.Message);
         }
 
         // Order of attempts: live page capture first, then the page-snapshot parse. Only when both

@@ -15,12 +15,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using TikTokLiveControl.Core;
 using TikTokLiveControl.Core.Models;
-using TikTokLiveControl.Core.Parsing;
-using TikTokLiveControl.App.Helpers;
 using TikTokLiveControl.Core.LegacyModels;
-using TikTokLiveControl.Infrastructure.Messages;
-using App.Services;
-using App.Models;
 using WebViewBrowser = Microsoft.Web.WebView2.Wpf.WebView2;
 using WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 using EnvironmentOptions = Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions;
@@ -232,7 +227,7 @@ public partial class MainWindow : Window
 
     private sealed class AutoCommentBrowserInitResult
     {
-        public AutoCommentBrowserInitResult(BrowserInitResult result, AutoCommentBrowserSession session)
+        public AutoCommentBrowserInitResult(BrowserInitResult result, AutoCommentBrowserSession? session = null)
         {
             Result = result;
             Session = session;
@@ -240,7 +235,7 @@ public partial class MainWindow : Window
 
         public BrowserInitResult Result { get; }
 
-        public AutoCommentBrowserSession Session { get; }
+        public AutoCommentBrowserSession? Session { get; }
     }
 
     private sealed class AutoCommentBrowserSession
@@ -250,7 +245,7 @@ public partial class MainWindow : Window
             string userDataPath,
             string proxyFingerprint,
             WebViewBrowser browser,
-            WebViewSocks5Relay proxyRelay)
+            WebViewSocks5Relay? proxyRelay)
         {
             AccountId = accountId;
             UserDataPath = userDataPath;
@@ -270,7 +265,7 @@ public partial class MainWindow : Window
 
         public WebViewBrowser Browser { get; }
 
-        public WebViewSocks5Relay ProxyRelay { get; }
+        public WebViewSocks5Relay? ProxyRelay { get; }
 
         public DateTimeOffset? LastNavigatedAt { get; set; }
 

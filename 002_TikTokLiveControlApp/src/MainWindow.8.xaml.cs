@@ -9,10 +9,7 @@ using System.Windows.Automation.Peers;
 using Microsoft.Web.WebView2.Wpf;
 using TikTokLiveControl.Core.LegacyModels;
 using TikTokLiveControl.Core.Models;
-using TikTokLiveControl.Infrastructure.Analysis;
 using TikTokLiveControl.Infrastructure.LegacyCompat;
-using TikTokLiveControl.Infrastructure.Signing;
-using TikTokLiveControl.Infrastructure.WebView;
 
 namespace TikTokLiveControl.App;
 
@@ -39,7 +36,7 @@ public partial class MainWindow : Window
         // The body comes from the captured template with this product and room substituted.
         var body = BuildBrowserPinPostData(context.CapturedProductPinPostDataTemplate, request.ProductId, request.RoomId, 1);
         // The POST headers are normalized with editing set to true. The pin/get read uses false.
-        var headers = NormalizeBrowserApiHeaders(context.CapturedProductPinHeaders, editing: true);
+        var headers = NormalizeBrowserApiHeaders(context.CapturedProductPinHeaders, hasBody: true);
         if (!string.IsNullOrWhiteSpace(csrf))
         {
             // The session csrf goes under both header names and replaces any captured values.
@@ -48,7 +45,7 @@ public partial class MainWindow : Window
         }
         // ConfigureAwait(true) keeps the continuations on the UI thread, which CoreWebView2 calls
         // need.
-        var resultJson = await browser.CoreWebView2.ExecuteScriptAsync(BuildBrowserXhrScript(context.CapturedProductPinUrl, "POST", body, headers)).ConfigureAwait(true);
+        var resultJson = await ExecuteScriptAwaitingResultAsync(browser.CoreWebView2.ExecuteScriptAsync, BuildBrowserXhrScript(context.CapturedProductPinUrl, "POST", body, headers)).ConfigureAwait(true);
         var parsed = ParseScriptJson<BrowserXhrResult>(resultJson);
         var pinMessage = BuildShopApiFailureMessage(parsed, resultJson);
         // Success needs both an HTTP 2xx status and a shop-level success code. If the script
@@ -126,44 +123,6 @@ public partial class MainWindow : Window
             DataSource = "WebView",
             BrowserFallbackRecommended = true,
             MissingLegacyDetail = "BrowserPinExecutor: live_product/pin returned success but pin/get was not captured; request accepted is not treated as real pin success."
-        };
-    }
-
-    private async Task<LegacyMonitorControlActionResult> VerifyBrowserPinnedProductAsync(WebView2 browser, LegacyMonitorBrowserPinRequest request, LegacyMonitorRequestContext context, string? csrf, CancellationToken cancellationToken)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        // This repeats the caller's check, so a direct call without a pin/get URL fails without
-        // sending a request.
-        if (string.IsNullOrWhiteSpace(context.CapturedPinGetUrl))
-            return BrowserPinFail(request, "置顶请求已发送，但暂未获得平台确认。请在看板刷新商品后再次置顶。", "missing-pin-get-url");
-
-        var headers = NormalizeBrowserApiHeaders(context.CapturedPinGetHeaders, editing: false);
-        if (!string.IsNullOrWhiteSpace(csrf))
-        {
-            headers["x-tt-csrf-token"] = csrf;
-            headers["x-secsdk-csrf-token"] = csrf;
-        }
-        var result = ParseScriptJson<BrowserXhrResult>(await browser.CoreWebView2.ExecuteScriptAsync(BuildBrowserXhrScript(context.CapturedPinGetUrl, "GET", string.Empty, headers)).ConfigureAwait(true));
-        var pinnedProductId = ExtractProductId(result?.Response);
-        // Ordinal, case-insensitive match. When the response has no product id, pinnedProductId
-        // fails to match and verification fails.
-        var success = string.Equals(pinnedProductId, request.ProductId, StringComparison.OrdinalIgnoreCase);
-        return new LegacyMonitorControlActionResult
-        {
-            Success = success,
-            ProductId = request.ProductId,
-            Operation = "pin-verify",
-            MethodUsed = "browser-xhr",
-            RequestPreview = LegacyShopApiClient.StripLegacySignatureQuery(context.CapturedPinGetUrl),
-            HeaderPreview = $"browser-xhr verify headers={headers.Count()}, csrf={!string.IsNullOrWhiteSpace(csrf)}",
-            ResponseCode = result?.Status.ToString() ?? "-1",
-            ResponseStatusCode = result?.Status.ToString() ?? string.Empty,
-            RequestId = ExtractShopRequestId(result?.Response),
-            ResponseMessage = success ? "pin/get verified" : $"pin/get current={pinnedProductId}",
-            ErrorMessage = success ? string.Empty : "置顶未生效，pin/get 没有返回目标商品。",
-            DataSource = "WebView",
-            BrowserFallbackRecommended = !success,
-            MissingLegacyDetail = "BrowserPinExecutor: pin/get verification compares response data.product_id with target product id."
         };
     }
 }

@@ -42,6 +42,29 @@ public partial class MainWindow
             UseShellExecute = true
         });
     }
+    private void OpenAccountCenter_Click(object sender, RoutedEventArgs e)
+    {
+        new AccountCenterWindow { Owner = this }.ShowDialog();
+        _viewModel.RefreshLicenseState();
+    }
+    private void OpenDiagnosticLog_Click(object sender, RoutedEventArgs e)
+    {
+        new DiagnosticLogWindow { Owner = this }.ShowDialog();
+    }
+    private async void OpenStreamKeyWindow_Click(object sender, RoutedEventArgs e)
+    {
+        var account = ResolveAccountFromActionSender(sender) ?? _viewModel.SelectedAccount;
+        if (account is null)
+        {
+            MessageBox.Show("请先选择账号。", "推流码", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        if (new StreamKeyWindow(account) { Owner = this }.ShowDialog() == true)
+        {
+            await _viewModel.ReloadAccountStreamInfoAsync(account);
+        }
+    }
     private async void OpenAuthorization_Click(object sender, RoutedEventArgs e)
     {
         var window = new AuthorizationWindow { Owner = this };
@@ -172,7 +195,7 @@ public partial class MainWindow
         LogDashboardNavigationDecision("dashboard_open_requested_by_user", account.Id, string.Empty, "open_shop_menu", LiveProductDashboardUrl);
         // Cookies are refreshed for this open so the dashboard loads with the account's current
         // login.
-        var init = await EnsureBrowserInitializedAsync(account, LiveProductDashboardUrl, refreshCookies: true, navigationReason: "dashboard_open_requested_by_user");
+        var init = await EnsureBrowserInitializedAsync(account, LiveProductDashboardUrl, allowDashboardNavigation: true, navigationReason: "dashboard_open_requested_by_user");
         if (!init.Success)
         {
             ShowBrowserError(init, "直播看板");
@@ -195,7 +218,7 @@ public partial class MainWindow
             return;
         }
 
-        await SyncLoginStateAsync(account, forceRefresh: true);
+        await SyncLoginStateAsync(account, browserOpened: true);
         _viewModel.SelectedAccount = account;
         RefreshAccountCards();
         MessageBox.Show($"已尝试从当前页面同步账号名称：{account.FullDisplayName}", "刷新账号名称", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -309,11 +332,11 @@ public partial class MainWindow
             var info = await _sessionExtractor.ExtractAsync(Browser);
             // Login state is synced even when no session is found, so the account reflects what
             // the page showed.
-            await SyncLoginStateAsync(account, forceRefresh: true, info);
+            await SyncLoginStateAsync(account, browserOpened: true, info);
             if (!info.HasSession)
             {
                 workflow.MarkFailure("未识别到 TikTok 用户名。请先打开账号主页或重新登录，再获取推流码。");
-                MessageBox.Show(BuildWorkflowSummary(info.LoginStateHint, workflow, showDebugNote: true), "获取推流码", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(BuildWorkflowSummary(info.LoginStateHint, workflow), "获取推流码", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -325,14 +348,14 @@ public partial class MainWindow
                 if (!navigationResult.Success)
                 {
                     workflow.MarkFailure(navigationResult.Message);
-                    MessageBox.Show(BuildWorkflowSummary(navigationResult.Message, workflow, showDebugNote: true), "获取推流码", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(BuildWorkflowSummary(navigationResult.Message, workflow), "获取推流码", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
                 // Navigation changes the page, so the session is extracted and synced again before
                 // capture.
                 info = await _sessionExtractor.ExtractAsync(Browser);
-                await SyncLoginStateAsync(account, forceRefresh: true, info);
+                await SyncLoginStateAsync(account, browserOpened: true, info);
             }
             else if (!IsPageReadyForCapture(Browser.Source?.ToString()))
             {
@@ -341,7 +364,7 @@ public partial class MainWindow
                 if (!waitResult.Success)
                 {
                     workflow.MarkFailure(waitResult.Message);
-                    MessageBox.Show(BuildWorkflowSummary(waitResult.Message, workflow, showDebugNote: true), "获取推流码", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(BuildWorkflowSummary(waitResult.Message, workflow), "获取推流码", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
             }
@@ -361,7 +384,7 @@ public partial class MainWindow
                 ? "未识别到 TikTok 用户名。请先确认账号已登录 TikTok，再获取推流码。"
                 : $"已打开 TikTok 开播取码页面，但未检测到推流信息。请确认 @{usernameDisplay} 有直播权限，并且页面已进入开播取码步骤。";
             workflow.MarkFailure(friendlyMessage);
-            MessageBox.Show(BuildWorkflowSummary(friendlyMessage, workflow, showDebugNote: true), "获取推流码", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(BuildWorkflowSummary(friendlyMessage, workflow), "获取推流码", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         finally
@@ -384,7 +407,7 @@ public partial class MainWindow
                     ?? "DID没有返回本次新的推流地址。旧直播的推流码不能复用，请重新开播后再获取。";
             }
 
-            MessageBox.Show(BuildWorkflowSummary(message, workflow, showDebugNote: true), "DID取码", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(BuildWorkflowSummary(message, workflow), "DID取码", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -543,7 +566,7 @@ public partial class MainWindow
         }
 
         var info = await _sessionExtractor.ExtractAsync(Browser);
-        await SyncLoginStateAsync(account, forceRefresh: true, info);
+        await SyncLoginStateAsync(account, browserOpened: true, info);
         if (!info.HasSession)
         {
             var message = "未检测到账号登录状态。请先确认账号已登录 TikTok，再获取推流码。";
@@ -564,7 +587,7 @@ public partial class MainWindow
             }
 
             info = await _sessionExtractor.ExtractAsync(Browser);
-            await SyncLoginStateAsync(account, forceRefresh: true, info);
+            await SyncLoginStateAsync(account, browserOpened: true, info);
         }
         else if (!IsPageReadyForCapture(Browser.Source?.ToString()))
         {

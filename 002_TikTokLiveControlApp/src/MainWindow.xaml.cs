@@ -5,9 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 using TikTokLiveControl.App.ViewModels;
 using TikTokLiveControl.Core.LegacyModels;
-using TikTokLiveControl.Core.LegacyProtocol.Rtmp;
 using TikTokLiveControl.Core.Models;
 using TikTokLiveControl.Infrastructure;
 
@@ -64,7 +64,7 @@ public partial class MainWindow
     private readonly MainViewModel _viewModel = new();
     private readonly WebViewSessionExtractor _sessionExtractor = new();
     private readonly LegacyStreamKeyRefreshCoordinator _streamKeyRefreshCoordinator;
-    private readonly LegacyWebViewStreamCaptureService _streamCaptureService = new();
+    private readonly LegacyWebViewStreamCaptureService _streamCaptureService = new(App.Services.Logger);
     private readonly LegacyMonitorCdpBridge _monitorCdpBridge = new();
     private readonly TikTokLiveUrlResolver _liveUrlResolver = new();
     private readonly SemaphoreSlim _browserInitLock = new(1, 1);
@@ -78,6 +78,10 @@ public partial class MainWindow
     private readonly Dictionary<string, AutoCommentBrowserSession> _autoCommentBrowserSessions = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, AutoCommentBrowserSession> _pinBrowserSessions = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<WebView2, List<CoreWebView2Frame>> _backgroundBrowserFrames = new();
+    /// <summary>
+    /// Case-insensitive to match the account ID comparisons used elsewhere. Blank IDs are never
+    /// added.
+    /// </summary>
     private readonly HashSet<string> _streamKeyWorkflowAccountIds = new(StringComparer.OrdinalIgnoreCase);
     private Window? _backgroundBrowserWindow;
     private VideoProcessingWindow? _videoProcessingWindow;
@@ -91,6 +95,10 @@ public partial class MainWindow
     private bool _coreEventsHooked;
     private string _pendingNewAccountLoginId = string.Empty;
     private DateTimeOffset? _lastDomReadyAt;
+    /// <summary>
+    /// Compared with values captured before an await, so work that outlives a browser reset is
+    /// discarded.
+    /// </summary>
     private int _browserGeneration;
     private int _taskRefreshQueued;
     private WebViewSocks5Relay? _activeWebViewProxyRelay;
@@ -301,7 +309,7 @@ public partial class MainWindow
         {
             workflow.MarkNavigateRequired(plan);
             workflow.MarkWaitingForPageLoad();
-            var initResult = await EnsureBrowserInitializedAsync(account, targetUrl, showBrowser: false, reason: "auto_reconnect_stream_key").ConfigureAwait(true);
+            var initResult = await EnsureBrowserInitializedAsync(account, targetUrl, navigationReason: "auto_reconnect_stream_key").ConfigureAwait(true);
             if (!initResult.Success)
             {
                 App.Services.Logger.Info($"AutoReconnect WebStreamKeyRefresh skipped: account browser init failed. TaskId={task.Id}, AccountId={account.Id}, Reason={initResult.Message}");
@@ -319,7 +327,7 @@ public partial class MainWindow
         {
             workflow.MarkNavigateRequired(plan);
             workflow.MarkWaitingForPageLoad();
-            var navigationResult = NavigateInitializedBrowser(targetUrl, showBrowser: false, reason: "auto_reconnect_stream_key", taskId: task.Id);
+            var navigationResult = NavigateInitializedBrowser(targetUrl, allowDashboardNavigation: false, reason: "auto_reconnect_stream_key", taskId: task.Id);
             if (!navigationResult)
             {
                 App.Services.Logger.Info($"AutoReconnect WebStreamKeyRefresh skipped: target navigation was blocked. TaskId={task.Id}, AccountId={account.Id}, TargetUrl={targetUrl}");
@@ -352,7 +360,7 @@ public partial class MainWindow
         var session = await _sessionExtractor.ExtractAsync(Browser).ConfigureAwait(true);
         // Login state is synced and persisted before the session check, so an account that has
         // lost its session is recorded even though the refresh stops here.
-        await SyncLoginStateAsync(account, persist: true, session).ConfigureAwait(true);
+        await SyncLoginStateAsync(account, browserOpened: true, session).ConfigureAwait(true);
         if (!session.HasSession)
         {
             App.Services.Logger.Info($"AutoReconnect WebStreamKeyRefresh skipped: TikTok session missing. TaskId={task.Id}, AccountId={account.Id}, TargetUrl={targetUrl}");
@@ -364,8 +372,7 @@ public partial class MainWindow
             account,
             session,
             workflow,
-            targetUrl,
-            stopExistingWorker: true).ConfigureAwait(true);
+            targetUrl).ConfigureAwait(true);
         // Only info that can actually start a stream is handed back. Anything partial is reported
         // as failure with null.
         if (!refresh.Success || refresh.Info is null || !refresh.Info.CanStartStreaming)
@@ -504,7 +511,7 @@ public partial class MainWindow
             return;
         }
 
-        await SyncLoginStateAsync(currentAccount, persist: true, null, username);
+        await SyncLoginStateAsync(currentAccount, browserOpened: true, null, username);
         // Selection follows the account the browser is actually logged into.
         _viewModel.SelectedAccount = currentAccount;
         RefreshMonitorCdpActiveTask();
