@@ -211,8 +211,6 @@ public partial class MainWindow
         }
     }
 
-    private static string ExtractProductId(string? response) => ParseShopResponse(response)?["data"]?["product_id"]?.ToString() ?? string.Empty;
-
     private static string ExtractShopRequestId(string? response)
     {
         var root = ParseShopResponse(response);

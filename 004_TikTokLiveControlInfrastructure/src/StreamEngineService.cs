@@ -87,7 +87,7 @@ public sealed class StreamEngineService : IStreamEngineService
     /// <summary>
     /// The ffmpeg arguments for a task, starting the video at the given position.
     /// </summary>
-    public IReadOnlyList<string> BuildArguments(LiveTaskModel task, TimeSpan startPosition)
+    private IReadOnlyList<string> BuildArguments(LiveTaskModel task, TimeSpan startPosition)
     {
         task.ApplyLegacyConfig();
         var settings = _settings.Settings;

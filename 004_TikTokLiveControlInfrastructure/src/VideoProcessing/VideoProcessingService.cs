@@ -70,7 +70,7 @@ public sealed class VideoProcessingService
     /// <summary>
     /// The ffmpeg arguments for one file with one encoder.
     /// </summary>
-    public static IReadOnlyList<string> BuildArguments(string input, string output, VideoProcessingOptions options, string encoder)
+    private static IReadOnlyList<string> BuildArguments(string input, string output, VideoProcessingOptions options, string encoder)
     {
         var invariant = CultureInfo.InvariantCulture;
         var (scaler, matrix) = options.EnhancementMode switch
