@@ -131,7 +131,6 @@ public sealed class LegacyMonitorSessionManager
     private readonly IAppLogger _logger;
     private readonly ConcurrentDictionary<string, LegacyMonitorRequestContext> _contexts = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, IReadOnlyList<LegacyMonitorProductInfo>> _products = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ConcurrentDictionary<string, string> _responseUrls = new(StringComparer.OrdinalIgnoreCase);
     private Func<string, LiveTaskModel?> _taskResolver = _ => null;
     private Func<string, AccountModel?> _accountResolver = _ => null;
 
@@ -183,7 +182,12 @@ public sealed class LegacyMonitorSessionManager
         }
     }
 
-    public void RegisterCdpResponseReceived(string taskId, string requestId, string url) => _responseUrls[requestId] = url;
+    /// <summary>
+    /// Nothing to keep: the bridge hands each body over with its URL in ProcessApiResponseAsync.
+    /// </summary>
+    public void RegisterCdpResponseReceived(string taskId, string requestId, string url)
+    {
+    }
 
     public void RegisterCdpLoadingFinished(string taskId, string requestId)
     {
@@ -191,7 +195,6 @@ public sealed class LegacyMonitorSessionManager
 
     public void RegisterCdpBodyUnavailable(string taskId, string requestId, string message)
     {
-        _responseUrls.TryRemove(requestId, out _);
         _logger.Info($"Monitor response body unavailable. TaskId={taskId} RequestId={requestId} Reason={message}");
     }
 
@@ -206,7 +209,6 @@ public sealed class LegacyMonitorSessionManager
     /// </summary>
     public Task<LegacyMonitorResponseRouteResult> ProcessApiResponseAsync(string taskId, string requestId, string url, string body)
     {
-        _responseUrls.TryRemove(requestId, out _);
         var result = new LegacyMonitorResponseRouteResult { Route = RouteOf(url), RoomId = QueryValue(url, "room_id") };
         try
         {
@@ -370,7 +372,6 @@ public sealed class LegacyMonitorSessionManager
     {
         _contexts.Clear();
         _products.Clear();
-        _responseUrls.Clear();
     }
 
     private static LegacyMonitorControlActionResult Fail(string operation, string message, string code, string productId = "") => new()

@@ -15,13 +15,8 @@ public sealed record LegacySignerCredentials(
 /// </summary>
 public sealed class LegacySignerReauthBridge
 {
-    private readonly IAppLogger _logger;
-    private readonly LicenseService _license;
-
     public LegacySignerReauthBridge(IAppLogger logger, LicenseService license)
     {
-        _logger = logger;
-        _license = license;
     }
 
     public LegacySignerCredentials CreateCredentials(string signerBaseUrl, string licenseKey, string deviceId, string sessionToken, string appSecret, string extra)
