@@ -42,10 +42,16 @@ public partial class MainWindow
             UseShellExecute = true
         });
     }
-    private void OpenAccountCenter_Click(object sender, RoutedEventArgs e)
+    private async void OpenAccountCenter_Click(object sender, RoutedEventArgs e)
     {
+        var wasAuthenticated = App.Services.AuthSession.CurrentState.IsAuthenticated;
         new AccountCenterWindow { Owner = this }.ShowDialog();
         _viewModel.RefreshLicenseState();
+        // Logging out in the account centre ends the session: nothing may keep pushing without it.
+        if (wasAuthenticated && !App.Services.AuthSession.CurrentState.IsAuthenticated)
+        {
+            await HandleAuthRevokedOnUiAsync(App.Services.AuthSession.CurrentState);
+        }
     }
     private void OpenDiagnosticLog_Click(object sender, RoutedEventArgs e)
     {
