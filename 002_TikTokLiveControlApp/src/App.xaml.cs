@@ -200,6 +200,19 @@ public partial class App : Application
         }
         try
         {
+            // Every push is stopped before the leases are released, so no ffmpeg goes on pushing
+            // after the program has closed.
+            foreach (var task in Services?.TaskManager.GetTasks() ?? [])
+            {
+                Services!.StreamEngine.StopAsync(task.Id).GetAwaiter().GetResult();
+            }
+        }
+        catch (Exception ex)
+        {
+            Services?.Logger?.Error("Stream engine stop on shutdown failed.", ex);
+        }
+        try
+        {
             if (Services is not null)
             {
                 // Lease release gets two seconds; a timeout is logged as information and exit

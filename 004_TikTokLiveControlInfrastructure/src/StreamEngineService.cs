@@ -93,20 +93,24 @@ public sealed class StreamEngineService : IStreamEngineService
         var settings = _settings.Settings;
         var config = task.LegacyConfig;
         var video = LegacyVideoSource.Resolve(config.Video.VideoPath, config.Video.VideoSourceMode);
-        var args = new List<string> { "-hide_banner", "-nostats", "-progress", "pipe:1", "-re" };
+        // Warnings and errors only: info lines such as "1401 kb/s" would mislead the failure
+        // classifier.
+        var args = new List<string> { "-hide_banner", "-nostats", "-loglevel", "warning", "-progress", "pipe:1", "-re" };
         if (config.Video.LoopPlayback)
         {
             args.AddRange(["-stream_loop", "-1"]);
         }
 
-        if (startPosition > TimeSpan.Zero)
+        // -ss with -stream_loop sends timestamps backwards at every loop point, so a looped task
+        // resumes from the start.
+        if (startPosition > TimeSpan.Zero && !config.Video.LoopPlayback)
         {
             args.AddRange(["-ss", startPosition.TotalSeconds.ToString("0.###", CultureInfo.InvariantCulture)]);
         }
 
         if (video.IsFolder)
         {
-            args.AddRange(["-f", "concat", "-safe", "0", "-i", WritePlaylist(task.Id, video.Playlist)]);
+            args.AddRange(["-f", "concat", "-safe", "0", "-i", WritePlaylist(task.Id, video.Playlist, LegacyVideoSourceModes.IsRandomMode(video.Mode))]);
         }
         else
         {
@@ -121,10 +125,15 @@ public sealed class StreamEngineService : IStreamEngineService
             primaryAudio = $"{inputs++}:a";
         }
 
-        args.AddRange(["-map", "0:v:0"]);
-        if (config.Video.EnableBgm && File.Exists(config.Video.BgmFilePath))
+        var bgm = config.Video.EnableBgm && File.Exists(config.Video.BgmFilePath);
+        if (bgm)
         {
             args.AddRange(["-stream_loop", "-1", "-i", config.Video.BgmFilePath]);
+        }
+
+        args.AddRange(["-map", "0:v:0"]);
+        if (bgm)
+        {
             var volume = config.Video.BgmVolume.ToString("0.##", CultureInfo.InvariantCulture);
             args.AddRange(["-filter_complex", $"[{primaryAudio.TrimEnd('?')}][{inputs}:a]amix=inputs=2:duration=first:weights=1 {volume}[aout]", "-map", "[aout]"]);
         }
@@ -282,6 +291,7 @@ public sealed class StreamEngineService : IStreamEngineService
                     if (firstBytes)
                     {
                         task.Status = LiveTaskStatus.Running;
+                        task.ReconnectCount = 0;
                         task.StatusMessage = "推流中";
                         task.LastEngineEvent = "StreamingStarted";
                     }
@@ -320,11 +330,17 @@ public sealed class StreamEngineService : IStreamEngineService
         }
     }
 
-    private string WritePlaylist(string taskId, IReadOnlyList<string> playlist)
+    private string WritePlaylist(string taskId, IReadOnlyList<string> playlist, bool shuffle)
     {
         var path = AppPaths.Resolve(Path.Combine("data", "playlists", taskId + ".txt"));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllLines(path, playlist.Select(file => $"file '{file.Replace("'", "'\\''")}'"));
+        var files = playlist.ToArray();
+        if (shuffle)
+        {
+            Random.Shared.Shuffle(files);
+        }
+
+        File.WriteAllLines(path, files.Select(file => $"file '{file.Replace("'", "'\\''")}'"));
         return path;
     }
 

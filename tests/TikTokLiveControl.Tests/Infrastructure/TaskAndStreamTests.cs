@@ -100,6 +100,7 @@ public class TaskAndStreamTests : AppFilesTest
         var port = TestHttpServer.FreePort();
         var account = await app.Accounts.AddAsync("主号");
         var task = await app.CreateTaskAsync(account.Id, Ffmpeg.MakeVideo(Root, 10), $"rtmp://127.0.0.1:{port}/live", "k");
+        await app.Manager.UpdateAsync(task.Id, t => t.LegacyConfig.Video.LoopPlayback = false);
         using (Ffmpeg.Receive($"rtmp://127.0.0.1:{port}/live/k", Path.Combine(Root, "first.flv")))
         {
             await Task.Delay(500);
@@ -118,6 +119,62 @@ public class TaskAndStreamTests : AppFilesTest
 
         Assert.Equal(LiveTaskStatus.Running, resumed.Status);
         Assert.Matches(@"Starting ffmpeg .* -ss [1-9]", File.ReadAllText(app.Engine.GetTaskLogPath(task.Id)));
+        await app.Tasks.StopTaskAsync(task.Id);
+    }
+
+    [Fact]
+    public async Task Task_with_background_music_reaches_the_receiver()
+    {
+        using var app = await TaskTestApp.StartAsync();
+        var port = TestHttpServer.FreePort();
+        var bgm = Path.Combine(Root, "bgm.m4a");
+        Ffmpeg.Run($"-y -f lavfi -i sine=frequency=220 -t 2 -c:a aac \"{bgm}\"");
+        var account = await app.Accounts.AddAsync("主号");
+        var task = await app.CreateTaskAsync(account.Id, Ffmpeg.MakeVideo(Root), $"rtmp://127.0.0.1:{port}/live", "k");
+        await app.Manager.UpdateAsync(task.Id, t =>
+        {
+            t.LegacyConfig.Video.EnableBgm = true;
+            t.LegacyConfig.Video.BgmFilePath = bgm;
+        });
+        using var receiver = Ffmpeg.Receive($"rtmp://127.0.0.1:{port}/live/k", Path.Combine(Root, "bgm.flv"));
+        await Task.Delay(500);
+
+        Assert.True((await app.Tasks.StartTaskAsync(task.Id)).Success);
+        var running = await app.WaitForAsync(task.Id, t => t.Status == LiveTaskStatus.Running);
+
+        Assert.Equal(LiveTaskStatus.Running, running.Status);
+        Assert.Contains("amix", File.ReadAllText(app.Engine.GetTaskLogPath(task.Id)));
+        await app.Tasks.StopTaskAsync(task.Id);
+    }
+
+    [Fact]
+    public async Task Push_whose_receiver_dies_reconnects_and_runs_again()
+    {
+        using var app = await TaskTestApp.StartAsync();
+        var port = TestHttpServer.FreePort();
+        var account = await app.Accounts.AddAsync("主号");
+        var task = await app.CreateTaskAsync(account.Id, Ffmpeg.MakeVideo(Root), $"rtmp://127.0.0.1:{port}/live", "stream-key");
+        var first = Ffmpeg.Receive($"rtmp://127.0.0.1:{port}/live/stream-key", Path.Combine(Root, "first.flv"));
+        await Task.Delay(500);
+        Assert.True((await app.Tasks.StartTaskAsync(task.Id)).Success);
+        await app.WaitForAsync(task.Id, t => t.Status == LiveTaskStatus.Running && t.Duration > TimeSpan.FromSeconds(1));
+
+        first.Kill();
+        first.Dispose();
+        var secondFile = Path.Combine(Root, "second.flv");
+        using var second = Ffmpeg.Receive($"rtmp://127.0.0.1:{port}/live/stream-key", secondFile);
+        var reconnecting = await app.WaitForAsync(task.Id, t => t.Status == LiveTaskStatus.Reconnecting);
+        Assert.Equal(PushFailureClassifier.RtmpRemoteClosed, reconnecting.FailureCategory);
+        var again = await app.WaitForAsync(task.Id, t => t.Status == LiveTaskStatus.Running);
+
+        Assert.Equal(LiveTaskStatus.Running, again.Status);
+        Assert.Equal(0, again.ReconnectCount);
+        for (var i = 0; i < 100 && !(File.Exists(secondFile) && new FileInfo(secondFile).Length > 0); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(new FileInfo(secondFile).Length > 0);
         await app.Tasks.StopTaskAsync(task.Id);
     }
 
