@@ -350,7 +350,7 @@ public partial class MainWindow : Window
             // without a usable key falls through to page capture.
             if (didResult.Success && didResult.Info.CanStartStreaming)
             {
-                await App.Services.TaskManager.UpdateAccountStreamInfoAsync(account.Id, ToLegacyStreamInfo(didResult.Info), default);
+                await App.Services.TaskManager.UpdateAccountStreamInfoAsync(account.Id, ToLegacyStreamInfo(didResult.Info), default, StreamKeyMethod.DidProvider);
                 await _viewModel.ReloadAccountStreamInfoAsync(account);
                 workflow.MarkSuccess("DID取码成功，已同步推流参数。");
                 return new StreamKeyResult

@@ -513,7 +513,7 @@ public partial class MainWindow
         {
             // Stream info is saved through the legacy store and the account is reloaded. The
             // returned Info is then account.RtmpInfo after that reload, not the raw DID payload.
-            await App.Services.TaskManager.UpdateAccountStreamInfoAsync(account.Id, ToLegacyStreamInfo(didResult.Info));
+            await App.Services.TaskManager.UpdateAccountStreamInfoAsync(account.Id, ToLegacyStreamInfo(didResult.Info), method: StreamKeyMethod.DidProvider);
             await _viewModel.ReloadAccountStreamInfoAsync(account);
             workflow.MarkSuccess("DID取码成功，已同步推流参数。");
             return new StreamKeyResult

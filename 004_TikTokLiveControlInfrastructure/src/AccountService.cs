@@ -19,11 +19,9 @@ public sealed class AccountService
 
     public async Task<AccountModel> AddAsync(string remark)
     {
-        var store = await _repository.LoadAsync().ConfigureAwait(false);
         var account = new AccountModel { Remark = remark?.Trim() ?? string.Empty, DisplayName = string.IsNullOrWhiteSpace(remark) ? "账号" : remark.Trim() };
         account.EnsureDefaults(_settings.Settings.WebViewUserDataPath, _settings.Settings.ShopEntryUrl);
-        store.Accounts.Add(account);
-        await _repository.SaveAsync(store).ConfigureAwait(false);
+        await _repository.UpdateAsync(store => store.Accounts.Add(account)).ConfigureAwait(false);
         return account;
     }
 
@@ -31,9 +29,8 @@ public sealed class AccountService
     /// Removes the account with its saved stream and proxy profiles; its id is remembered as
     /// deleted. The caller deletes the account's tasks first.
     /// </summary>
-    public async Task DeleteAsync(string accountId)
+    public Task DeleteAsync(string accountId) => _repository.UpdateAsync(store =>
     {
-        var store = await _repository.LoadAsync().ConfigureAwait(false);
         store.Accounts.RemoveAll(account => SameId(account.Id, accountId));
         store.RtmpProfiles.RemoveAll(profile => SameId(profile.AccountId, accountId));
         store.ProxyProfiles.RemoveAll(profile => SameId(profile.AccountId, accountId));
@@ -41,9 +38,7 @@ public sealed class AccountService
         {
             store.DeletedAccountIds.Add(accountId);
         }
-
-        await _repository.SaveAsync(store).ConfigureAwait(false);
-    }
+    });
 
     public Task MarkOpenedAsync(string accountId) => UpdateAsync(accountId, account =>
     {
@@ -126,14 +121,9 @@ public sealed class AccountService
         return snapshot;
     }
 
-    private async Task UpdateAsync(string accountId, Action<AccountModel> update)
-    {
-        var store = await _repository.LoadAsync().ConfigureAwait(false);
-        var account = store.Accounts.FirstOrDefault(item => SameId(item.Id, accountId))
-            ?? throw new InvalidOperationException($"账号不存在：{accountId}");
-        update(account);
-        await _repository.SaveAsync(store).ConfigureAwait(false);
-    }
+    private Task UpdateAsync(string accountId, Action<AccountModel> update) => _repository.UpdateAsync(store =>
+        update(store.Accounts.FirstOrDefault(item => SameId(item.Id, accountId))
+            ?? throw new InvalidOperationException($"账号不存在：{accountId}")));
 
     internal static bool SameId(string? left, string? right) => string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
 }

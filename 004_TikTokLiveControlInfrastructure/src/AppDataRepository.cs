@@ -14,6 +14,7 @@ public sealed class AppDataRepository : IAppDataRepository
     private readonly IAppSettingsService _settings;
     private readonly IAppLogger _logger;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly SemaphoreSlim _updateGate = new(1, 1);
 
     public AppDataRepository(IAppSettingsService settings, IAppLogger logger)
     {
@@ -62,6 +63,21 @@ public sealed class AppDataRepository : IAppDataRepository
         finally
         {
             _gate.Release();
+        }
+    }
+
+    public async Task UpdateAsync(Action<AppDataStore> change, CancellationToken cancellationToken = default)
+    {
+        await _updateGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var store = await LoadAsync(cancellationToken).ConfigureAwait(false);
+            change(store);
+            await SaveAsync(store, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _updateGate.Release();
         }
     }
 }

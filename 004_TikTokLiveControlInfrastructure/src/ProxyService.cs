@@ -26,17 +26,17 @@ public sealed class ProxyService
 
     public async Task SaveAsync(ProxyProfileModel profile)
     {
-        var store = await _repository.LoadAsync().ConfigureAwait(false);
-        store.ProxyProfiles.RemoveAll(item => AccountService.SameId(item.AccountId, profile.AccountId));
-        store.ProxyProfiles.Add(profile);
-        var account = store.Accounts.FirstOrDefault(item => AccountService.SameId(item.Id, profile.AccountId));
-        if (account is not null)
+        await _repository.UpdateAsync(store =>
         {
-            account.ProxyProfile = profile;
-            account.ProxyName = profile.DisplayStatus;
-        }
-
-        await _repository.SaveAsync(store).ConfigureAwait(false);
+            store.ProxyProfiles.RemoveAll(item => AccountService.SameId(item.AccountId, profile.AccountId));
+            store.ProxyProfiles.Add(profile);
+            var account = store.Accounts.FirstOrDefault(item => AccountService.SameId(item.Id, profile.AccountId));
+            if (account is not null)
+            {
+                account.ProxyProfile = profile;
+                account.ProxyName = profile.DisplayStatus;
+            }
+        }).ConfigureAwait(false);
         _logger.Info($"Proxy profile saved. AccountId={profile.AccountId} Status={profile.DisplayStatus}");
     }
 }

@@ -31,9 +31,8 @@ public sealed class RtmpService
     /// <summary>
     /// Info without an account id is the global one; otherwise it becomes the account's.
     /// </summary>
-    public async Task SaveAsync(RtmpInfoModel info)
+    public Task SaveAsync(RtmpInfoModel info) => _repository.UpdateAsync(store =>
     {
-        var store = await _repository.LoadAsync().ConfigureAwait(false);
         info.UpdatedAt = DateTimeOffset.Now;
         if (string.IsNullOrWhiteSpace(info.AccountId))
         {
@@ -43,9 +42,7 @@ public sealed class RtmpService
         {
             ApplyToAccount(store, info);
         }
-
-        await _repository.SaveAsync(store).ConfigureAwait(false);
-    }
+    });
 
     /// <summary>
     /// Sets the account's info and stream status and keeps its saved profile in step.

@@ -40,9 +40,8 @@ public sealed partial class StreamKeyService
             ParseWarnings = parsed.ParseWarnings,
             RawJsonSummary = $"source=page-snapshot room_id={roomId} key={parsed.StreamKeyMasked}"
         };
-        var store = await _repository.LoadAsync().ConfigureAwait(false);
-        var saved = RtmpService.ApplyToAccount(store, info);
-        await _repository.SaveAsync(store).ConfigureAwait(false);
+        AccountModel? saved = null;
+        await _repository.UpdateAsync(store => saved = RtmpService.ApplyToAccount(store, info)).ConfigureAwait(false);
         if (saved is not null)
         {
             account.RtmpInfo = info;
@@ -60,7 +59,10 @@ public sealed partial class StreamKeyService
     public static (PushUrlParseResult Push, string RoomId) ParsePageText(string? text, string source)
     {
         var plain = Unescape(text ?? string.Empty);
-        var push = PushUrls().Matches(plain).Select(match => ParsePushUrl(match.Value, source)).FirstOrDefault(result => result.Success)
+        // A push-named field wins over any other URL on the page, such as a pull URL before it.
+        var push = PushFields().Matches(plain).Select(match => match.Groups[1].Value)
+            .Concat(PushUrls().Matches(plain).Select(match => match.Value))
+            .Select(url => ParsePushUrl(url, source)).FirstOrDefault(result => result.Success)
             ?? ParseSeparateFields(plain);
         return (push, RoomIds().Match(plain) is { Success: true } room ? room.Groups[1].Value : string.Empty);
     }
@@ -85,7 +87,7 @@ public sealed partial class StreamKeyService
         if (hostEnd < 0 || cut <= hostEnd)
         {
             result.RtmpUrl = path.TrimEnd('/');
-            result.ErrorMessage = "stream key missing";
+            result.ErrorMessage = "缺少直播密钥";
             result.ParseWarnings.Add(result.ErrorMessage);
             return result;
         }
@@ -97,26 +99,20 @@ public sealed partial class StreamKeyService
     }
 
     /// <summary>
-    /// Page data is JSON inside JSON, so escapes are undone until the text stops changing.
+    /// Page data is JSON inside JSON, so the escapes of a JSON-escaped URL and its quotes are undone
+    /// until the text stops changing; any other backslash is left as it is.
     /// </summary>
     private static string Unescape(string text)
     {
         for (var i = 0; i < 3; i++)
         {
-            try
-            {
-                var next = Regex.Unescape(text);
-                if (next == text)
-                {
-                    break;
-                }
-
-                text = next;
-            }
-            catch (ArgumentException)
+            var next = text.Replace("\\\"", "\"").Replace("\\/", "/").Replace("\\u002F", "/", StringComparison.OrdinalIgnoreCase).Replace("\\u0026", "&", StringComparison.OrdinalIgnoreCase);
+            if (next == text)
             {
                 break;
             }
+
+            text = next;
         }
 
         return text;
@@ -136,6 +132,9 @@ public sealed partial class StreamKeyService
 
     [GeneratedRegex(@"rtmps?://[^\s""'<>\\]+", RegexOptions.IgnoreCase)]
     private static partial Regex PushUrls();
+
+    [GeneratedRegex(@"""\w*push_?url\w*""\s*:\s*""(rtmps?://[^\s""'<>\\]+)""", RegexOptions.IgnoreCase)]
+    private static partial Regex PushFields();
 
     [GeneratedRegex(@"""(?:server_url|rtmp_url|stream_url|push_server|serverUrl|rtmpUrl)""\s*:\s*""(rtmps?://[^""]+)""", RegexOptions.IgnoreCase)]
     private static partial Regex ServerFields();

@@ -361,7 +361,7 @@ public sealed class LegacyTaskManagerService
     /// Saves new stream info on the account and its tasks, then restarts the account's running
     /// tasks with it.
     /// </summary>
-    public async Task UpdateAccountStreamInfoAsync(string accountId, LegacyStreamInfo info, CancellationToken cancellationToken = default)
+    public async Task UpdateAccountStreamInfoAsync(string accountId, LegacyStreamInfo info, CancellationToken cancellationToken = default, StreamKeyMethod method = StreamKeyMethod.WebViewCapture)
     {
         var rtmp = new RtmpInfoModel
         {
@@ -370,14 +370,12 @@ public sealed class LegacyTaskManagerService
             StreamKey = info.StreamKey,
             RoomId = info.RoomId,
             FullPushUrl = info.FullUrl,
-            SourceMethod = StreamKeyMethod.WebViewCapture.ToString(),
+            SourceMethod = method.ToString(),
             SourceDetail = info.SourceUri,
             RawJsonSummary = info.RawJsonSummary,
             UpdatedAt = DateTimeOffset.Now
         };
-        var store = await _repository.LoadAsync(cancellationToken).ConfigureAwait(false);
-        RtmpService.ApplyToAccount(store, rtmp);
-        await _repository.SaveAsync(store, cancellationToken).ConfigureAwait(false);
+        await _repository.UpdateAsync(store => RtmpService.ApplyToAccount(store, rtmp), cancellationToken).ConfigureAwait(false);
 
         List<LiveTaskModel> running;
         lock (_gate)
@@ -483,7 +481,7 @@ public sealed class LegacyTaskManagerService
     /// </summary>
     private async Task<RtmpInfoModel?> RequestStreamKeyAsync(LiveTaskModel task, CancellationToken cancellationToken)
     {
-        foreach (var handlers in new[] { DidStreamKeyRefreshRequested, WebStreamKeyRefreshRequested, StreamKeyRefreshRequested })
+        foreach (var (handlers, method) in new[] { (DidStreamKeyRefreshRequested, StreamKeyMethod.DidProvider), (WebStreamKeyRefreshRequested, StreamKeyMethod.WebViewCapture), (StreamKeyRefreshRequested, StreamKeyMethod.WebViewCapture) })
         {
             foreach (var handler in handlers?.GetInvocationList().Cast<Func<LiveTaskModel, CancellationToken, Task<LegacyStreamInfo?>>>() ?? [])
             {
@@ -492,7 +490,7 @@ public sealed class LegacyTaskManagerService
                     var info = await handler(Clone(task), cancellationToken).ConfigureAwait(false);
                     if (info is { IsValid: true } && !string.IsNullOrWhiteSpace(task.AccountId))
                     {
-                        await UpdateAccountStreamInfoAsync(task.AccountId, info, cancellationToken).ConfigureAwait(false);
+                        await UpdateAccountStreamInfoAsync(task.AccountId, info, cancellationToken, method).ConfigureAwait(false);
                         return (await _repository.LoadAsync(cancellationToken).ConfigureAwait(false)).Accounts.First(item => SameId(item.Id, task.AccountId)).RtmpInfo;
                     }
                 }

@@ -64,6 +64,26 @@ public class StorageTests : AppFilesTest
     }
 
     [Fact]
+    public async Task Concurrent_account_and_proxy_saves_keep_every_change()
+    {
+        var settings = new AppSettingsService(_logger);
+        var repository = new AppDataRepository(settings, _logger);
+        var accounts = new AccountService(repository, settings);
+        var proxies = new ProxyService(repository, _logger);
+        var first = await accounts.AddAsync("主号");
+
+        await Task.WhenAll(Enumerable.Range(0, 10).SelectMany(i => new Task[]
+        {
+            Task.Run(() => accounts.AddAsync("账号" + i)),
+            Task.Run(() => proxies.SaveAsync(new ProxyProfileModel { AccountId = first.Id, Host = "127.0.0.1", Port = 1080 }))
+        }));
+
+        var store = await repository.LoadAsync();
+        Assert.Equal(11, store.Accounts.Count);
+        Assert.Equal(1080, store.Accounts.Single(account => account.Id == first.Id).ProxyProfile.Port);
+    }
+
+    [Fact]
     public async Task Broken_data_file_is_copied_aside_before_an_empty_store_is_used()
     {
         var settings = new AppSettingsService(_logger);

@@ -98,15 +98,15 @@ public class StreamKeyTests : AppFilesTest
         Assert.False(disabled.Success);
         Assert.Contains("disabled", disabled.Message);
         Assert.False(refused.Success);
-        Assert.Contains("DID provider local error 404: unknown did", refused.Message);
+        Assert.Contains("DID provider local returned no valid push_url: unknown did", refused.Message);
     }
 
     [Fact]
-    public async Task Page_snapshot_with_a_push_url_is_saved_as_the_account_stream_key()
+    public async Task Page_snapshot_with_a_pull_url_first_saves_the_push_url_as_the_account_stream_key()
     {
         using var app = await TaskTestApp.StartAsync();
         var account = await app.Accounts.AddAsync("主号");
-        var snapshot = """{"href":"https://www.tiktok.com/@host/live","globals":{"SIGI_STATE":"{\"LiveRoom\":{\"room_id\":\"7311111111111\",\"push_url\":\"rtmp:\\/\\/push.example.test\\/stage\\/key-123?t=9\"}}"}}""";
+        var snapshot = """{"href":"https://www.tiktok.com/@host/live","script":"var n = /\\d+/;","globals":{"SIGI_STATE":"{\"LiveRoom\":{\"room_id\":\"7311111111111\",\"rtmp_pull_url\":\"rtmp:\\/\\/pull.example.test\\/stage\\/pull-1\",\"push_url\":\"rtmp:\\/\\/push.example.test\\/stage\\/key-123?t=9\"}}"}}""";
         var service = new StreamKeyService(app.Repository, new TikTokApiProxyClient(_logger), _logger);
 
         var result = await service.RefreshByWebViewAsync(account, null, snapshot, "https://www.tiktok.com/@host/live");

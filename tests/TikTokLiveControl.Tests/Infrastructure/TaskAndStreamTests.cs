@@ -55,7 +55,9 @@ public class TaskAndStreamTests : AppFilesTest
         Assert.True(result.Success, result.Message);
         var running = await app.WaitForAsync(task.Id, t => t.Status == LiveTaskStatus.Running);
         Assert.Equal(LiveTaskStatus.Running, running.Status);
-        Assert.Equal("secret-key", (await app.Repository.LoadAsync()).Accounts.Single().RtmpInfo.StreamKey);
+        var saved = (await app.Repository.LoadAsync()).Accounts.Single().RtmpInfo;
+        Assert.Equal("secret-key", saved.StreamKey);
+        Assert.Equal("DidProvider", saved.SourceMethod);
         for (var i = 0; i < 150 && !(File.Exists(received) && new FileInfo(received).Length > 0); i++)
         {
             await Task.Delay(100);
