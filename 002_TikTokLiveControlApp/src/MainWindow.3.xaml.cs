@@ -520,7 +520,7 @@ namespace TikTokLiveControl.App
             // share one cookie and login context.
             string csrfToken = await ReadShopCsrfTokenAsync(init.Session.Browser).ConfigureAwait(true);
             App.Services.Logger.Info($"[dashboard-navigation] action=pin_channel_pin_start, accountId={request.AccountId}, taskId={TaskIdForRequest(request)}, reason=pin_requested_from_localhost_board, currentMode={CurrentWorkModeName()}, targetUrl={init.Session.LastUrl}");
-            LegacyMonitorControlActionResult apiResult = await TryExecuteBrowserPinApiAsync(
+            LegacyMonitorControlActionResult apiResult = await PinMonitorProductViaBrowserAsync(
                 init.Session.Browser,
                 request,
                 context,

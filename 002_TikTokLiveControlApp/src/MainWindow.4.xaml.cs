@@ -305,47 +305,6 @@ public partial class MainWindow
         };
     }
 
-    private async Task<LegacyMonitorControlActionResult> VerifyBrowserPinnedProductAsync(
-        WebView2 browser,
-        LegacyMonitorBrowserPinRequest request,
-        LegacyMonitorRequestContext context,
-        string? csrf,
-        CancellationToken cancellationToken)
-    {
-        var url = LegacyEndpointDefinitions.ProductPinnedCardList.BuildUrl(context.QueryValues);
-        var headers = BrowserPinExecutor.NormalizeLegacyHeaders(
-            context.HeaderValues,
-            LegacyEndpointDefinitions.ProductPinnedCardList.HeaderNames);
-
-        if (!string.IsNullOrWhiteSpace(csrf))
-        {
-            headers["x-csrftoken"] = csrf;
-        }
-
-        var response = await ExecuteScriptAwaitingResultAsync(browser.CoreWebView2.ExecuteScriptAsync, BuildBrowserXhrScript(url, "GET", null, headers)).ConfigureAwait(true);
-        var raw = ParseScriptJson<string>(response);
-        // An empty verification response is a failure, so an unverified pin is never reported as
-        // pinned.
-        if (string.IsNullOrWhiteSpace(raw))
-        {
-            return BrowserPinFail(request, "页面校验接口返回空", "empty-verification-response");
-        }
-
-        var apiResult = LegacyResponseMapper.MapMonitorControlActionResult(raw, request.ProductId);
-        return new LegacyMonitorControlActionResult
-        {
-            Success = apiResult.Success,
-            ProductId = request.ProductId,
-            Operation = "pin-verify",
-            MethodUsed = "browser-xhr",
-            RequestPreview = "GET " + url,
-            HeaderPreview = "verification headers=" + BrowserPinExecutor.BuildHeaderKeyPreview(headers),
-            ResponseCode = apiResult.ResponseCode,
-            ResponseMessage = apiResult.ResponseMessage,
-            ErrorMessage = apiResult.Success ? string.Empty : apiResult.ErrorMessage
-        };
-    }
-
     /// <summary>
     /// The main frame is tried first. Then each frame recorded for this browser is tried, stopping
     /// at the first success. A frame that throws is recorded as a frame_execute_failed attempt

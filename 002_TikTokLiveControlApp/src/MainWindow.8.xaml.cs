@@ -125,4 +125,42 @@ public partial class MainWindow : Window
             MissingLegacyDetail = "BrowserPinExecutor: live_product/pin returned success but pin/get was not captured; request accepted is not treated as real pin success."
         };
     }
+
+    private async Task<LegacyMonitorControlActionResult> VerifyBrowserPinnedProductAsync(WebView2 browser, LegacyMonitorBrowserPinRequest request, LegacyMonitorRequestContext context, string? csrf, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        // This repeats the caller's check, so a direct call without a pin/get URL fails without
+        // sending a request.
+        if (string.IsNullOrWhiteSpace(context.CapturedPinGetUrl))
+            return BrowserPinFail(request, "置顶请求已发送，但暂未获得平台确认。请在看板刷新商品后再次置顶。", "missing-pin-get-url");
+
+        var headers = NormalizeBrowserApiHeaders(context.CapturedPinGetHeaders, hasBody: false);
+        if (!string.IsNullOrWhiteSpace(csrf))
+        {
+            headers["x-tt-csrf-token"] = csrf;
+            headers["x-secsdk-csrf-token"] = csrf;
+        }
+        var result = ParseScriptJson<BrowserXhrResult>(await ExecuteScriptAwaitingResultAsync(browser.CoreWebView2.ExecuteScriptAsync, BuildBrowserXhrScript(context.CapturedPinGetUrl, "GET", string.Empty, headers)).ConfigureAwait(true));
+        var pinnedProductId = ExtractProductId(result?.Response);
+        // Ordinal, case-insensitive match. When the response has no product id, pinnedProductId
+        // fails to match and verification fails.
+        var success = string.Equals(pinnedProductId, request.ProductId, StringComparison.OrdinalIgnoreCase);
+        return new LegacyMonitorControlActionResult
+        {
+            Success = success,
+            ProductId = request.ProductId,
+            Operation = "pin-verify",
+            MethodUsed = "browser-xhr",
+            RequestPreview = LegacyShopApiClient.StripLegacySignatureQuery(context.CapturedPinGetUrl),
+            HeaderPreview = $"browser-xhr verify headers={headers.Count()}, csrf={!string.IsNullOrWhiteSpace(csrf)}",
+            ResponseCode = result?.Status.ToString() ?? "-1",
+            ResponseStatusCode = result?.Status.ToString() ?? string.Empty,
+            RequestId = ExtractShopRequestId(result?.Response),
+            ResponseMessage = success ? "pin/get verified" : $"pin/get current={pinnedProductId}",
+            ErrorMessage = success ? string.Empty : "置顶未生效，pin/get 没有返回目标商品。",
+            DataSource = "WebView",
+            BrowserFallbackRecommended = !success,
+            MissingLegacyDetail = "BrowserPinExecutor: pin/get verification compares response data.product_id with target product id."
+        };
+    }
 }

@@ -217,6 +217,8 @@ public partial class MainWindow
         return FirstNonEmpty(root?["request_id"]?.ToString(), root?["log_id"]?.ToString(), root?["extra"]?["log_id"]?.ToString());
     }
 
+    private static string ExtractProductId(string? response) => ParseShopResponse(response)?["data"]?["product_id"]?.ToString() ?? string.Empty;
+
     private static bool IsShopCodeSuccess(string? response) => ParseShopResponse(response)?["code"]?.ToString() == "0";
 
     private static string BuildShopApiFailureMessage(BrowserXhrResult? result, string raw)

@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TikTokLiveControl.Core.LegacyModels;
 using TikTokLiveControl.Core.Models;
 using TikTokLiveControl.Core.Services;
 
@@ -195,7 +196,20 @@ public sealed class LegacyMonitorWebSocketServer : LegacyMonitorServer
         }
 
         var taskId = command?["taskId"]?.ToString() ?? string.Empty;
-        var result = await _controls.HandleAsync(command?["type"]?.ToString() ?? string.Empty, taskId, command?["data"] as JsonObject, Stopping.Token).ConfigureAwait(false);
+        var type = command?["type"]?.ToString() ?? string.Empty;
+        LegacyMonitorControlActionResult result;
+        try
+        {
+            result = await _controls.HandleAsync(type, taskId, command?["data"] as JsonObject, Stopping.Token).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (!Stopping.IsCancellationRequested)
+        {
+            // A throwing executor (a page-load wait that timed out) is answered as a failure, and
+            // the board keeps its connection.
+            Logger.Error($"Board command failed. Type={type} TaskId={taskId}", ex);
+            result = new LegacyMonitorControlActionResult { Operation = type, ErrorMessage = ex.Message, ResponseCode = "executor-error" };
+        }
+
         await SendAsync(socket, new LegacyMonitorBoardMessage("controlResult", taskId, new { requestId = command?["requestId"]?.ToString(), result })).ConfigureAwait(false);
     }
 

@@ -424,14 +424,16 @@ public sealed class LegacyMonitorSessionManager
         var clicks = Int(data, "product_clicks");
         var sales = Int(data, "direct_sales");
         var likes = Int(data, "like_count");
-        var duration = Int(data, "duration", "live_duration") ?? 0;
+        var duration = Int(data, "duration", "live_duration");
+        var enterRoomRate = Decimal(data, "enter_room_rate");
+        var avgViewDuration = Decimal(data, "avg_view_duration");
         return new LegacyMonitorPollingResult
         {
             Success = true,
             IsLive = data["status"]?.ToString() is null or "2" or "live",
             LiveStatus = data["status"]?.ToString() ?? string.Empty,
-            DurationSeconds = duration,
-            DurationFormatted = TimeSpan.FromSeconds(duration).ToString(@"hh\:mm\:ss"),
+            DurationSeconds = duration ?? 0,
+            DurationFormatted = duration is null ? string.Empty : TimeSpan.FromSeconds(duration.Value).ToString(@"hh\:mm\:ss"),
             Gmv = gmv ?? 0,
             HasGmv = gmv is not null,
             ViewerCount = viewers ?? 0,
@@ -444,31 +446,40 @@ public sealed class LegacyMonitorSessionManager
             HasDirectSales = sales is not null,
             LikeCount = likes ?? 0,
             HasLikeCount = likes is not null,
-            EnterRoomRate = (double)(Decimal(data, "enter_room_rate") ?? 0),
-            AvgViewDuration = (double)(Decimal(data, "avg_view_duration") ?? 0),
+            EnterRoomRate = (double)(enterRoomRate ?? 0),
+            HasEnterRoomRate = enterRoomRate is not null,
+            AvgViewDuration = (double)(avgViewDuration ?? 0),
+            HasAvgViewDuration = avgViewDuration is not null,
             CurrencySymbol = Text(data, "currency_symbol") is { Length: > 0 } symbol ? symbol : "$"
         };
     }
 
-    private static LegacyMonitorTransportDataPayload ToTransport(string taskId, string roomId, LegacyMonitorPollingResult stats, LegacyMonitorDataSource source) => new()
+    /// <summary>
+    /// A body carries only some metrics: each one it lacks keeps the task's previous value.
+    /// </summary>
+    private LegacyMonitorTransportDataPayload ToTransport(string taskId, string roomId, LegacyMonitorPollingResult stats, LegacyMonitorDataSource source)
     {
-        TaskId = taskId,
-        RoomId = roomId,
-        DataSource = source.ToString(),
-        IsConnected = true,
-        LiveStatus = stats.LiveStatus,
-        LiveDuration = stats.DurationFormatted,
-        Gmv = stats.Gmv,
-        ViewerCount = stats.ViewerCount,
-        Impressions = stats.Impressions,
-        AvgViewDuration = stats.AvgViewDuration,
-        ProductClicks = stats.ProductClicks,
-        DirectSales = stats.DirectSales,
-        EnterRoomRate = stats.EnterRoomRate,
-        LikeCount = stats.LikeCount,
-        CurrencySymbol = stats.CurrencySymbol,
-        LastUpdateTime = DateTimeOffset.Now
-    };
+        var previous = _events.GetTaskPayloads().FirstOrDefault(task => string.Equals(task.TaskId, taskId, StringComparison.OrdinalIgnoreCase))?.Data ?? new LegacyMonitorTransportDataPayload();
+        return new()
+        {
+            TaskId = taskId,
+            RoomId = roomId,
+            DataSource = source.ToString(),
+            IsConnected = true,
+            LiveStatus = string.IsNullOrEmpty(stats.LiveStatus) ? previous.LiveStatus : stats.LiveStatus,
+            LiveDuration = string.IsNullOrEmpty(stats.DurationFormatted) ? previous.LiveDuration : stats.DurationFormatted,
+            Gmv = stats.HasGmv ? stats.Gmv : previous.Gmv,
+            ViewerCount = stats.HasViewerCount ? stats.ViewerCount : previous.ViewerCount,
+            Impressions = stats.HasImpressions ? stats.Impressions : previous.Impressions,
+            AvgViewDuration = stats.HasAvgViewDuration ? stats.AvgViewDuration : previous.AvgViewDuration,
+            ProductClicks = stats.HasProductClicks ? stats.ProductClicks : previous.ProductClicks,
+            DirectSales = stats.HasDirectSales ? stats.DirectSales : previous.DirectSales,
+            EnterRoomRate = stats.HasEnterRoomRate ? stats.EnterRoomRate : previous.EnterRoomRate,
+            LikeCount = stats.HasLikeCount ? stats.LikeCount : previous.LikeCount,
+            CurrencySymbol = stats.CurrencySymbol,
+            LastUpdateTime = DateTimeOffset.Now
+        };
+    }
 
     private static string QueryValue(string url, string key)
     {

@@ -47,6 +47,8 @@ public class MonitorBoardTests : IAsyncLifetime
         var productsMessage = await ReceiveAsync("productsUpdate");
         var stats = await _manager.ProcessApiResponseAsync("task-1", "r2", "https://shop.tiktok.com/api/v1/insights/workbench/live/detail/core/stats?room_id=7300", """{"code":0,"data":{"current_viewers":"128","impressions":5000,"like_count":42,"direct_gmv_local":"199.5"}}""");
         var dataMessage = await ReceiveAsync("dataUpdate");
+        await _manager.ProcessApiResponseAsync("task-1", "r5", "https://shop.tiktok.com/api/v1/insights/workbench/live/detail/core/stats?room_id=7300", """{"code":0,"data":{"current_viewers":"130"}}""");
+        var partial = (await ReceiveAsync("dataUpdate"))["data"]!["data"]!;
         var refused = await _manager.ProcessApiResponseAsync("task-1", "r3", ListUrl, """{"code":10001,"message":"no permission"}""");
         var broken = await _manager.ProcessApiResponseAsync("task-1", "r4", ListUrl, "<html>");
 
@@ -58,6 +60,7 @@ public class MonitorBoardTests : IAsyncLifetime
         Assert.Equal(128, dataMessage["data"]!["data"]!["viewerCount"]!.GetValue<int>());
         Assert.Equal(199.5m, dataMessage["data"]!["data"]!["gmv"]!.GetValue<decimal>());
         Assert.Equal("7300", dataMessage["data"]!["roomId"]!.ToString());
+        Assert.Equal((130, 199.5m, 42, 5000), (partial["viewerCount"]!.GetValue<int>(), partial["gmv"]!.GetValue<decimal>(), partial["likeCount"]!.GetValue<int>(), partial["impressions"]!.GetValue<int>()));
         Assert.False(refused.Success);
         Assert.Contains("no permission", refused.ErrorMessage);
         Assert.False(broken.Success);
@@ -93,10 +96,13 @@ public class MonitorBoardTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Comment_without_an_executor_fails_with_a_message_and_reaches_one_when_set()
+    public async Task Comment_without_an_executor_or_with_a_throwing_one_fails_with_a_message_and_reaches_one_when_set()
     {
         await SendAsync("""{"type":"sendComment","taskId":"task-1","requestId":"1","data":{"message":"欢迎"}}""");
         var refused = await ReceiveAsync("controlResult");
+        _manager.BrowserCommentExecutor = (_, _) => throw new TimeoutException("页面加载超时");
+        await SendAsync("""{"type":"sendComment","taskId":"task-1","requestId":"3","data":{"message":"欢迎"}}""");
+        var thrown = await ReceiveAsync("controlResult");
         LegacyMonitorBrowserCommentRequest? seen = null;
         _manager.BrowserCommentExecutor = (request, _) =>
         {
@@ -107,6 +113,9 @@ public class MonitorBoardTests : IAsyncLifetime
         await ReceiveAsync("controlResult");
 
         Assert.Contains("评论通道未就绪", refused["data"]!["result"]!["errorMessage"]!.ToString());
+        Assert.Equal("3", thrown["data"]!["requestId"]!.ToString());
+        Assert.False(thrown["data"]!["result"]!["success"]!.GetValue<bool>());
+        Assert.Equal("页面加载超时", thrown["data"]!["result"]!["errorMessage"]!.ToString());
         Assert.Equal(("host", "欢迎"), (seen!.TargetUsername, seen.Message));
     }
 
