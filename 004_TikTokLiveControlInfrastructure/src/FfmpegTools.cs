@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace TikTokLiveControl.Infrastructure;
 
 /// <summary>
-/// Finds ffmpeg and ffprobe (a configured path, else tools/, else PATH) and runs them to the end.
+/// Finds ffmpeg (a configured path, else tools/, else PATH) and runs it to the end.
 /// </summary>
 public static class FfmpegTools
 {

@@ -49,22 +49,10 @@ public enum LegacyMonitorLiveEventStatus
 /// </summary>
 public sealed class LegacyShopWsConfigResponseDto
 {
-    public string Url { get; set; } = string.Empty;
-    public string Token { get; set; } = string.Empty;
-    public string DeviceId { get; set; } = string.Empty;
-    public string ServiceId { get; set; } = string.Empty;
-    public string Sid { get; set; } = string.Empty;
-    public string DelegationToken { get; set; } = string.Empty;
 }
 
 public sealed class LegacyPinRotationStrategyResult
 {
-    public string Strategy { get; set; } = string.Empty;
-    public bool Success { get; set; }
-    public string ErrorMessage { get; set; } = string.Empty;
-    public string FailureCategory { get; set; } = string.Empty;
-    public string ResponseCode { get; set; } = string.Empty;
-    public DateTimeOffset? At { get; set; }
 }
 
 /// <summary>

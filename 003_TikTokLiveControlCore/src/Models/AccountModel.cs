@@ -136,17 +136,17 @@ public sealed class AccountModel
         set => LastOpenedAt = value;
     }
 
-    /// <summary>
-    /// Repairs a loaded account in place. DisplayName and Remark are normalised before Username,
-    /// using the raw Username, whose leading "@" NormalizeUsername drops anyway. Id must be set
-    /// first because the profile path, RTMP defaults and proxy AccountId all use it.
-    /// </summary>
     public static AccountModel FromModel(AccountModel model, string webViewRootPath, string defaultShopUrl)
     {
         model.EnsureDefaults(webViewRootPath, defaultShopUrl);
         return model;
     }
 
+    /// <summary>
+    /// Repairs a loaded account in place. DisplayName and Remark are normalised before Username,
+    /// using the raw Username, whose leading "@" NormalizeUsername drops anyway. Id must be set
+    /// first because the profile path, RTMP defaults and proxy AccountId all use it.
+    /// </summary>
     public void EnsureDefaults(string webViewRootPath, string defaultShopUrl)
     {
         if (string.IsNullOrWhiteSpace(Id))

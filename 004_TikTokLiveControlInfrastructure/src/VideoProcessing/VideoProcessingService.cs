@@ -8,7 +8,8 @@ namespace TikTokLiveControl.Infrastructure.VideoProcessing;
 /// Re-encodes every video at the top of the input folder into the output folder with ffmpeg:
 /// zoom and crop back, contrast, brightness, saturation and sharpening, then H.264 at the chosen
 /// quality. An existing output is skipped unless Overwrite is set; a file ffmpeg fails on counts as
-/// failed and the run goes on. Cancelling stops ffmpeg and throws OperationCanceledException.
+/// failed and the run goes on. Cancelling stops ffmpeg, deletes the unfinished output and throws
+/// OperationCanceledException.
 /// </summary>
 public sealed class VideoProcessingService
 {
@@ -41,14 +42,22 @@ public sealed class VideoProcessingService
             }
 
             var error = string.Empty;
-            foreach (var encoder in Encoders(job.Options))
+            try
             {
-                var (exitCode, tail) = await FfmpegTools.RunAsync(ffmpeg, BuildArguments(file, output, job.Options, encoder), cancellationToken).ConfigureAwait(false);
-                error = exitCode == 0 ? string.Empty : tail.Trim().Split('\n').LastOrDefault() ?? "ffmpeg 失败";
-                if (exitCode == 0)
+                foreach (var encoder in Encoders(job.Options))
                 {
-                    break;
+                    var (exitCode, tail) = await FfmpegTools.RunAsync(ffmpeg, BuildArguments(file, output, job.Options, encoder), cancellationToken).ConfigureAwait(false);
+                    error = exitCode == 0 ? string.Empty : tail.Trim().Split('\n').LastOrDefault() ?? "ffmpeg 失败";
+                    if (exitCode == 0)
+                    {
+                        break;
+                    }
                 }
+            }
+            catch (OperationCanceledException)
+            {
+                File.Delete(output);
+                throw;
             }
 
             if (error.Length == 0)

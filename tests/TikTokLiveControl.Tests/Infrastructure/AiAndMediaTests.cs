@@ -102,6 +102,27 @@ public class AiAndMediaTests : AppFilesTest
     }
 
     [Fact]
+    public async Task Cancelled_video_run_leaves_no_output_file()
+    {
+        var input = Directory.CreateDirectory(Path.Combine(Root, "in")).FullName;
+        Ffmpeg.Run($"-y -f lavfi -i testsrc=size=640x480:rate=25 -t 10 -c:v libx264 -preset ultrafast \"{Path.Combine(input, "long.mp4")}\"");
+        var output = Path.Combine(Root, "out", "long.mp4");
+        using var cancel = new CancellationTokenSource();
+        var options = new VideoProcessingOptions { EncoderMode = VideoProcessingOptions.EncoderCpuX264, Preset = "slow" };
+
+        var run = new VideoProcessingService().ProcessAsync(new VideoProcessingJob { InputDirectory = input, OutputDirectory = Path.Combine(Root, "out"), Options = options }, new ListProgress([]), cancel.Token);
+        for (var i = 0; i < 100 && !File.Exists(output); i++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.True(File.Exists(output));
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        Assert.False(File.Exists(output));
+    }
+
+    [Fact]
     public async Task Voice_preview_without_settings_reports_missing_config()
     {
         var preview = new LegacyVoicePreviewService(_logger, new AiSettingsService(_logger), new LegacyAudioTranslateJobService(_logger));
