@@ -430,7 +430,7 @@ public sealed class LegacyStreamKeyRefreshCoordinator
         // The stored-session attempt needs no browser. Refresh can therefore succeed before the
         // WebView is ready, but only for accounts with an enabled binding.
         if (await App.Services.DidStreamKeys.HasEnabledAccountBindingAsync(account, cancellationToken)
-            .ConfigureAwait(false))
+            .ConfigureAwait(true))
         {
             WebViewSessionInfo storedSession = BuildStoredDidSession(account);
             App.Services.Logger.Info(
@@ -440,7 +440,7 @@ public sealed class LegacyStreamKeyRefreshCoordinator
                 task.Id);
             StreamKeyResult didResult = await App.Services.DidStreamKeys
                 .TryRefreshAsync(account, storedSession, cancellationToken)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
             // Success alone is not enough. The info must also allow streaming, otherwise the next
             // step is tried.
             if (didResult.Success && didResult.Info.CanStartStreaming)
@@ -482,7 +482,7 @@ public sealed class LegacyStreamKeyRefreshCoordinator
         App.Services.Logger.Info("Stream-key refresh tries optional DID provider with live WebView session before page capture. AccountId=" + account.Id);
         // This second provider call is made without the binding check above, using cookies taken
         // from the page.
-        StreamKeyResult providerResult = await App.Services.DidStreamKeys.TryRefreshAsync(account, session, cancellationToken).ConfigureAwait(false);
+        StreamKeyResult providerResult = await App.Services.DidStreamKeys.TryRefreshAsync(account, session, cancellationToken).ConfigureAwait(true);
         if (providerResult.Success && providerResult.Info.CanStartStreaming)
         {
             App.Services.Logger.Info("Legacy stream-key DID provider succeeded. AccountId=" + account.Id + ", RoomId=" + providerResult.Info.RoomId);

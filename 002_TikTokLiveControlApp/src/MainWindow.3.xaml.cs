@@ -369,6 +369,7 @@ namespace TikTokLiveControl.App
             // accept the previous page's state.
             _pageLoaded = false;
             _domReady = false;
+            _lastDomReadyAt = null;
             SetBrowserStatus("正在加载页面", (Brush)FindResource("WarningBrush"));
             App.Services.Logger.Info($"WebView2 NavigationStarting. accountId={_currentWebViewAccountId}, generation={_browserGeneration}, uri={e.Uri}");
         }

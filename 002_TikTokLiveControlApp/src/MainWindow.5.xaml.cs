@@ -162,7 +162,9 @@ public partial class MainWindow : Window
             sentBy: '',
             clickedAt: Date.now(),
             error: '',
-            detail: ''
+            detail: '',
+            visibleBefore: Array.from(document.querySelectorAll('[data-e2e], [data-testid], [role=""listitem""], li, div, span, p'))
+                .filter(el => el !== inputEl && !el.contains(inputEl) && !inputEl.contains(el) && visible(el) && (el.textContent || '').trim().includes(msg)).length
         };
         window.setTimeout(() => {
             try {
@@ -195,9 +197,9 @@ public partial class MainWindow : Window
         // This uses the same embedding as the fill script, so both scripts compare against the
         // same message string.
         var messageJson = JsonSerializer.Serialize(new { message }, JsonOptions.CamelCase);
-        // Success requires the trimmed message to appear in some visible element that is not the
-        // input, does not contain it and does not lie inside it. Text still sitting in the box
-        // therefore never counts. An error recorded by the scheduled send outranks the generic
+        // Success requires the trimmed message to appear in more visible elements than before the
+        // send, counting only elements that are not the input, do not contain it and do not lie
+        // inside it. Text still sitting in the box, or an earlier copy, therefore never counts. An error recorded by the scheduled send outranks the generic
         // 'send-not-confirmed'. A cleared input changes only the detail and debug output, never
         // success.
         return @"(() => {
@@ -260,7 +262,8 @@ public partial class MainWindow : Window
     const messageVisibleOutsideInput = (msg, inputEl) => {
         const nodes = Array.from(document.querySelectorAll('[data-e2e], [data-testid], [role=""listitem""], li, div, span, p'))
             .filter(el => el !== inputEl && (!inputEl || (!el.contains(inputEl) && !inputEl.contains(el))) && visible(el));
-        return nodes.some(el => ((el.textContent || '').trim()).includes(msg));
+        const last = window.__tktlLastCommentSend;
+        return nodes.filter(el => ((el.textContent || '').trim()).includes(msg)).length > ((last && last.message === msg && last.visibleBefore) || 0);
     };
     try {
         const msg = (input.message || '').trim();
@@ -408,7 +411,7 @@ public partial class MainWindow : Window
             .trim();
         const containsPin = (value) => /pin product|add pin|pin to top|set as pinned|pinned|pin|置顶|固定|已置顶/.test(normalize(value));
         const isPinnedText = (value) => /pinned|已置顶|置顶中|取消置顶|unpin/.test(normalize(value));
-        const isMoreText = (value) => /more|更多|操作|actions?|\.\.\.|⋯|···/.test(normalize(value));
+        const isMoreText = (value) => /more|更多|操作|actions?|\.\.\.|…|⋯|···/i.test(String(value || ''));
         const isVoucher = (node) => /voucher|coupon|promo|discount|优惠券|折扣券/.test(normalize(node && node.textContent));
         const normalizedTitle = normalize(input.title);
         const titlePrefix = normalizedTitle.slice(0, 40);
@@ -479,15 +482,16 @@ public partial class MainWindow : Window
             debug.rowCount = rows.length;
             const byId = rows.find(idInRow);
             if (byId) return { row: byId, foundBy: 'product-id' };
-            const index = Number(input.productIndex);
-            if (Number.isFinite(index) && index >= 0 && index < rows.length) {
-                return { row: rows[index], foundBy: 'selected-index' };
-            }
             const byTitle = rows
                 .map(row => ({ row, score: titleScore(row) }))
                 .filter(item => item.score > 0)
                 .sort((a, b) => b.score - a.score)[0];
             if (byTitle) return { row: byTitle.row, foundBy: byTitle.score >= 80 ? 'title-contains' : 'title-normalized' };
+            if (input.requireExactProductMatch) return { row: null, foundBy: '' };
+            const index = Number(input.productIndex);
+            if (Number.isFinite(index) && index >= 0 && index < rows.length) {
+                return { row: rows[index], foundBy: 'selected-index' };
+            }
             return { row: null, foundBy: '' };
         };
         const clickable = (el) => el && visible(el) && !el.disabled && el.getAttribute('aria-disabled') !== 'true';
@@ -542,8 +546,8 @@ public partial class MainWindow : Window
             if (more) {
                 more.click();
                 await wait(250);
-                const menus = Array.from(document.querySelectorAll('[role=""menu""], [role=""listbox""], [data-e2e*=""menu"" i], [data-testid*=""menu"" i], .semi-portal, .arco-trigger-popup, .tiktok-modal, body'))
-                    .filter(visible);
+                const menus = Array.from(document.querySelectorAll('[role=""menu""], [role=""listbox""], [data-e2e*=""menu"" i], [data-testid*=""menu"" i], .semi-portal, .arco-trigger-popup, .tiktok-modal'))
+                    .filter(visible).concat(document.body);
                 for (const menu of menus) {
                     pin = findPinInside(menu);
                     if (pin.button || pin.alreadyPinned) break;

@@ -266,9 +266,19 @@ public partial class MainWindow : Window
             return new StreamKeyNavigationPlan { MissingLegacyDetail = "AccountMismatch" };
         }
 
+        // The browser and generation are captured before the awaits, so a switch or reset during
+        // them ends with the same mismatch plan instead of saving another account's page state.
+        var generation = _browserGeneration;
+        var browser = Browser;
         var catalog = await App.Services.StreamKeyNavigation.LoadCatalogAsync();
-        var currentUrl = Browser.Source?.ToString() ?? string.Empty;
-        var session = Browser.CoreWebView2 is null ? null : await _sessionExtractor.ExtractAsync(Browser);
+        var currentUrl = browser.Source?.ToString() ?? string.Empty;
+        var session = browser.CoreWebView2 is null ? null : await _sessionExtractor.ExtractAsync(browser);
+        if (!ReferenceEquals(browser, Browser) || generation != _browserGeneration || !IsCurrentWebViewAccount(account))
+        {
+            App.Services.Logger.Info($"Account isolation guard skipped stale stream-key navigation preparation. AccountId={account.Id}, snapshotGeneration={generation}, currentGeneration={_browserGeneration}");
+            return new StreamKeyNavigationPlan { MissingLegacyDetail = "AccountMismatch" };
+        }
+
         var username = ResolveLoginUsername(account, session?.Username, currentUrl);
         var hasVerifiedUsername = _liveUrlResolver.IsUsableUsername(username);
         // Login state is written back here only when a usable username was resolved.

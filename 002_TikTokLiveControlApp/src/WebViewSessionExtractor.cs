@@ -436,7 +436,11 @@ public sealed class WebViewSessionExtractor
     const generatedUser = text.match(/\b(user[A-Za-z0-9._-]{4,64})\b/i);
     return generatedUser ? normalize(generatedUser[1]) : '';
   };
-  const isOwnProfilePage = () => !!profileUsernameFromLocation();
+  const isOwnProfilePage = () => {
+    const navAnchor = document.querySelector('a[data-e2e="nav-profile"][href*="/@"], [data-e2e="nav-profile"] a[href*="/@"]');
+    const navUsername = navAnchor ? normalize(navAnchor.getAttribute('href') || '') : '';
+    return !!navUsername && navUsername.toLowerCase() === profileUsernameFromLocation().toLowerCase();
+  };
   const usernameFromSelectors = (selectors) => {
     for (const selector of selectors) {
       try {

@@ -62,7 +62,7 @@ public sealed class StreamEngineService : IStreamEngineService
 
         await StopProcessAsync(task.Id).ConfigureAwait(false);
         var position = _resumePositions.GetValueOrDefault(task.Id);
-        WriteLog(task.Id, $"Paused at {position:hh\\:mm\\:ss}");
+        WriteLog(task.Id, $"Paused at {(int)position.TotalHours:00}:{position:mm\\:ss}");
         await _tasks.Manager.UpdateAsync(task.Id, current =>
         {
             current.Status = LiveTaskStatus.Paused;
@@ -287,7 +287,7 @@ public sealed class StreamEngineService : IStreamEngineService
                     task.Bitrate = run.Bitrate;
                     task.Duration = run.OutTime;
                     task.LastStatsUpdateTime = DateTimeOffset.Now;
-                    task.LastMetricsSummary = $"bytes={run.BytesSent} bitrate={run.Bitrate:0.#}kbps time={run.OutTime:hh\\:mm\\:ss}";
+                    task.LastMetricsSummary = $"bytes={run.BytesSent} bitrate={run.Bitrate:0.#}kbps time={(int)run.OutTime.TotalHours:00}:{run.OutTime:mm\\:ss}";
                     if (firstBytes)
                     {
                         task.Status = LiveTaskStatus.Running;

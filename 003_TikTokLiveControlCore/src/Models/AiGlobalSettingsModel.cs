@@ -151,9 +151,7 @@ public sealed class AiGlobalSettingsModel
         AIAvailableTranslationLlmModels = NormalizeModels(
             AIAvailableTranslationLlmModels,
             AIAvailableOpenAiCompatibleLlmModels);
-        // The Ali LLM default is checked against the translation list, not
-        // AIAvailableAliLlmModels.
-        AIDefaultAliLlmModel = NormalizeDefault(AIDefaultAliLlmModel, AIAvailableTranslationLlmModels);
+        AIDefaultAliLlmModel = NormalizeDefault(AIDefaultAliLlmModel, AIAvailableAliLlmModels);
         AIDefaultAliAsrModel = NormalizeDefault(AIDefaultAliAsrModel, AIAvailableAliAsrModels);
         AIDefaultMiniMaxTtsModel = NormalizeDefault(AIDefaultMiniMaxTtsModel, AIAvailableMiniMaxTtsModels);
     }

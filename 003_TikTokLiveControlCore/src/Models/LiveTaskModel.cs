@@ -219,8 +219,8 @@ public sealed class LiveTaskModel
             if (segment < TimeSpan.Zero)
                 segment = TimeSpan.Zero;
 
-            // The hh format wraps at 24 hours, so 25 h 3 min shows as 01:03:00. Days are dropped.
-            return $"运行时长：{segment:hh\\:mm\\:ss}";
+            // Hours are counted in whole, so 25 h 3 min shows as 25:03:00.
+            return $"运行时长：{(int)segment.TotalHours:00}:{segment:mm\\:ss}";
         }
     }
 
@@ -239,7 +239,7 @@ public sealed class LiveTaskModel
             if (segment < TimeSpan.Zero)
                 segment = TimeSpan.Zero;
 
-            return segment.ToString("hh\\:mm\\:ss");
+            return $"{(int)segment.TotalHours:00}:{segment:mm\\:ss}";
         }
     }
 

@@ -433,7 +433,7 @@ public sealed class LegacyMonitorSessionManager
             IsLive = data["status"]?.ToString() is null or "2" or "live",
             LiveStatus = data["status"]?.ToString() ?? string.Empty,
             DurationSeconds = duration ?? 0,
-            DurationFormatted = duration is null ? string.Empty : TimeSpan.FromSeconds(duration.Value).ToString(@"hh\:mm\:ss"),
+            DurationFormatted = duration is null ? string.Empty : $"{duration.Value / 3600:00}:{TimeSpan.FromSeconds(duration.Value):mm\\:ss}",
             Gmv = gmv ?? 0,
             HasGmv = gmv is not null,
             ViewerCount = viewers ?? 0,

@@ -61,15 +61,19 @@ public class AuthSessionTests
         Assert.False(session.CurrentState.IsAuthenticated);
     }
 
-    [Fact]
-    public async Task Saved_session_resumes_and_heartbeat_revocation_logs_out()
+    [Theory]
+    [InlineData(false, "SESSION_REVOKED")]
+    [InlineData(true, "REFRESH_TOKEN_REVOKED")]
+    public async Task Saved_session_resumes_and_heartbeat_revocation_logs_out(bool revokedAtRefresh, string code)
     {
         var revoked = false;
         using var server = new TestHttpServer(request => request.Path switch
         {
+            "/api/v2/auth/refresh" when revoked => (401, """{"code":"REFRESH_TOKEN_REVOKED","message":"revoked"}"""),
             "/api/v2/auth/refresh" => (200, Tokens),
             "/api/v2/me" => (200, Me),
             "/api/v2/license/status" => (200, Access),
+            "/api/v2/auth/heartbeat" when revoked && revokedAtRefresh => (401, """{"code":"TOKEN_EXPIRED","message":"expired"}"""),
             "/api/v2/auth/heartbeat" when revoked => (401, """{"code":"SESSION_REVOKED","message":"revoked"}"""),
             "/api/v2/auth/heartbeat" => (200, "{}"),
             _ => (404, NoDevice)
@@ -88,10 +92,34 @@ public class AuthSessionTests
         revoked = true;
         var state = await revocation.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
-        Assert.Equal("SESSION_REVOKED", state.ErrorCode);
+        Assert.Equal(code, state.ErrorCode);
         Assert.False(session.CurrentState.IsAuthorized);
         Assert.Null(await store.LoadRefreshTokenAsync());
         Assert.Contains(server.Requests, r => r.Path == "/api/v2/auth/heartbeat" && r.Authorization == "Bearer a1");
+    }
+
+    [Fact]
+    public async Task Status_check_whose_token_refresh_is_revoked_logs_out_instead_of_throwing()
+    {
+        var expired = false;
+        using var server = new TestHttpServer(request => request.Path switch
+        {
+            "/api/v2/auth/login" => (200, Tokens),
+            "/api/v2/auth/refresh" => (401, """{"code":"REFRESH_TOKEN_REVOKED","message":"revoked"}"""),
+            "/api/v2/me" when expired => (401, """{"code":"TOKEN_EXPIRED","message":"expired"}"""),
+            "/api/v2/me" => (200, Me),
+            "/api/v2/license/status" => (200, Access),
+            _ => (404, NoDevice)
+        });
+        var (session, store) = CreateSession(server);
+        Assert.True(await session.LoginAsync("u@example.test", "pw", rememberLogin: true));
+
+        expired = true;
+
+        Assert.False(await session.EnsureAuthorizedAsync());
+        Assert.False(session.CurrentState.IsAuthenticated);
+        Assert.Equal("REFRESH_TOKEN_REVOKED", session.CurrentState.ErrorCode);
+        Assert.Null(await store.LoadRefreshTokenAsync());
     }
 
     [Fact]

@@ -106,6 +106,7 @@ public sealed class AccountCenterViewModel : ObservableObject
             SetBusy(true);
             StatusMessage = "正在刷新账号状态...";
             CurrentTaskCount = await _taskCountProvider(CancellationToken.None).ConfigureAwait(false);
+            OnPropertyChanged(nameof(TaskQuotaText));
             await _session.EnsureAuthorizedAsync("AccountCenterRefresh");
             // Prefers the session's own message after authorizing and falls back to a generic
             // "refreshed" text when that is blank.

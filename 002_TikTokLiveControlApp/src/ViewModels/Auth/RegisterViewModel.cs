@@ -295,7 +295,7 @@ public sealed class RegisterViewModel : ObservableObject
 
         var local = value[..at];
         var domain = value[at..];
-        if (local.Length <= 4)
+        if (local.Length <= 6)
         {
             return $"{local[0]}***{domain}";
         }

@@ -262,10 +262,18 @@ public sealed class AuthSessionManager
         catch (AuthApiException ex) when (ex.ShouldRefresh)
         {
             // The current remember flag is passed through, so a refresh keeps the session's
-            // original persistence choice.
-            await RefreshTokensAsync(_rememberRefreshToken, cancellationToken).ConfigureAwait(false);
-            await RefreshAccountStateAsync(authStage, cancellationToken).ConfigureAwait(false);
-            return CurrentState.IsAuthenticated && CurrentState.IsAuthorized;
+            // original persistence choice. A terminal refusal of the refresh ends the session.
+            try
+            {
+                await RefreshTokensAsync(_rememberRefreshToken, cancellationToken).ConfigureAwait(false);
+                await RefreshAccountStateAsync(authStage, cancellationToken).ConfigureAwait(false);
+                return CurrentState.IsAuthenticated && CurrentState.IsAuthorized;
+            }
+            catch (AuthApiException refreshEx) when (refreshEx.IsTerminal)
+            {
+                await HandleTerminalAuthFailureAsync(refreshEx.Code, refreshEx.Message, refreshEx.RequestId, cancellationToken, authStage).ConfigureAwait(false);
+                return false;
+            }
         }
         catch (AuthApiException ex) when (ex.IsTerminal)
         {
@@ -379,8 +387,16 @@ public sealed class AuthSessionManager
         {
             await LogAuthDiagnosticAsync("Heartbeat", ex.Code, ex.RequestId, cancellationToken: cancellationToken).ConfigureAwait(false);
             // After a token refresh this beat still reports failure. The next beat uses the new
-            // token. If the refresh throws, the exception escapes to the heartbeat service.
-            await RefreshTokensAsync(_rememberRefreshToken, cancellationToken).ConfigureAwait(false);
+            // token. A refused refresh is reported as this beat's result, terminal when its code is.
+            try
+            {
+                await RefreshTokensAsync(_rememberRefreshToken, cancellationToken).ConfigureAwait(false);
+            }
+            catch (AuthApiException refreshEx)
+            {
+                return new AuthHeartbeatResult { Success = false, Terminal = refreshEx.IsTerminal, Code = refreshEx.Code, Message = AuthApiClient.ToChineseError(refreshEx.Code, refreshEx.Message), RequestId = refreshEx.RequestId };
+            }
+
             return new AuthHeartbeatResult { Success = false, Code = ex.Code, Message = ex.Message, RequestId = ex.RequestId };
         }
         catch (AuthApiException ex) when (ex.IsTerminal)
