@@ -199,9 +199,9 @@ public partial class MainWindow : Window
         var messageJson = JsonSerializer.Serialize(new { message }, JsonOptions.CamelCase);
         // Success requires the trimmed message to appear in more visible elements than before the
         // send, counting only elements that are not the input, do not contain it and do not lie
-        // inside it. Text still sitting in the box, or an earlier copy, therefore never counts. An error recorded by the scheduled send outranks the generic
-        // 'send-not-confirmed'. A cleared input changes only the detail and debug output, never
-        // success.
+        // inside it. Text still sitting in the box, or an earlier copy, therefore never counts. An
+        // error recorded by the scheduled send outranks the generic 'send-not-confirmed'. A
+        // cleared input changes only the detail and debug output, never success.
         return @"(() => {
     const input = " + messageJson + @";
     const visible = (el) => {
